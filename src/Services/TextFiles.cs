@@ -1,0 +1,65 @@
+using System.IO;
+using System.Text;
+
+namespace WebForge.Services;
+
+/// <summary>
+/// Text file helpers that retry on IOException, so a file briefly locked by another process does
+/// not fail the first attempt.
+/// </summary>
+public static class TextFiles
+{
+    public static (string Text, Encoding Encoding) ReadText(string path)
+    {
+        string resultText = "";
+        Encoding resultEnc = Encoding.UTF8;
+        WithRetry(() =>
+        {
+            using var stream = OpenShared(path, FileMode.Open, FileAccess.Read);
+            // A byte order mark overrides UTF-8; without one the file is read as UTF-8 and
+            // CurrentEncoding reports UTF-8.
+            using var reader = new StreamReader(stream, Encoding.UTF8, detectEncodingFromByteOrderMarks: true);
+            resultText = reader.ReadToEnd();
+            resultEnc = reader.CurrentEncoding;
+        });
+        return (resultText, resultEnc);
+    }
+
+    public static void WriteTextAtomic(string path, string text, Encoding encoding)
+    {
+        WithRetry(() =>
+        {
+            // Samma rad-ändelser som innan ändringen (ersättning kan blanda in \n).
+            bool crlf = File.Exists(path) && new FileInfo(path).Length > 0 &&
+                        File.ReadAllText(path).Contains("\r\n");
+            if (crlf) text = text.Replace("\r\n", "\n").Replace("\n", "\r\n");
+
+            string tmp = path + ".webforge-tmp";
+            // The BOM is written only when the given encoding is UTF-8; every other code page is
+            // still written as UTF-8, without a BOM.
+            File.WriteAllText(tmp, text, new UTF8Encoding(encoding.CodePage == Encoding.UTF8.CodePage));
+            // Writing to a side file and then moving it over the target means a failed write never
+            // leaves the target half written.
+            File.Move(tmp, path, overwrite: true);
+        });
+    }
+
+    static FileStream OpenShared(string path, FileMode mode, FileAccess access) =>
+        new(path, mode, access, FileShare.ReadWrite | FileShare.Delete);
+
+    /// <summary>
+    /// Six tries with growing pauses of 50, 100, … 300 ms, about 1 s in all; only IOException is
+    /// retried, and the last one is rethrown.
+    /// </summary>
+    static void WithRetry(Action action)
+    {
+        const int attempts = 6;
+        IOException? last = null;
+        for (int i = 0; i < attempts; i++)
+        {
+            try { action(); return; }
+            catch (IOException ex) { last = ex; Thread.Sleep(50 * (i + 1)); }
+        }
+        throw last!;
+    }
+}
