@@ -44,6 +44,55 @@ public static class TextFiles
         });
     }
 
+    static readonly HashSet<string> TextExtensions = new(StringComparer.OrdinalIgnoreCase)
+    {
+        ".html", ".htm", ".xhtml", ".php", ".phtml", ".inc", ".css", ".scss", ".less", ".js", ".mjs", ".cjs",
+        ".ts", ".json", ".xml", ".svg", ".java", ".txt", ".md", ".markdown", ".csv", ".ini", ".htaccess",
+        ".yml", ".yaml", ".webmanifest", ".sql", ".log", ".py", ".sh", ".bat", ".cs", ".rkt"
+    };
+
+    /// <summary>True for the text formats the editor opens, by extension.</summary>
+    public static bool IsTextFile(string path)
+    {
+        var ext = Path.GetExtension(path);
+        // ".htaccess" has no name before the dot, so the extension is the whole name.
+        return TextExtensions.Contains(ext.Length > 0 ? ext : Path.GetFileName(path));
+    }
+
+    /// <summary>
+    /// Every file under a project folder, lazily, skipping hidden folders and files (names that
+    /// start with a dot, such as .git and the .wf-preview- copies) and folders that can't be read.
+    /// </summary>
+    public static IEnumerable<string> EnumerateProjectFiles(string root)
+    {
+        var pending = new Stack<string>();
+        pending.Push(root);
+        while (pending.Count > 0)
+        {
+            var dir = pending.Pop();
+            string[] files, dirs;
+            try
+            {
+                files = Directory.GetFiles(dir);
+                dirs = Directory.GetDirectories(dir);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { continue; }
+            Array.Sort(files, StringComparer.OrdinalIgnoreCase);
+            foreach (var f in files)
+                if (!IsHidden(f)) yield return f;
+            Array.Sort(dirs, StringComparer.OrdinalIgnoreCase);
+            for (int i = dirs.Length - 1; i >= 0; i--)
+                if (!IsHidden(dirs[i])) pending.Push(dirs[i]);
+        }
+    }
+
+    static bool IsHidden(string path)
+    {
+        if (Path.GetFileName(path).StartsWith('.')) return true;
+        try { return (File.GetAttributes(path) & FileAttributes.Hidden) != 0; }
+        catch { return false; }
+    }
+
     static FileStream OpenShared(string path, FileMode mode, FileAccess access) =>
         new(path, mode, access, FileShare.ReadWrite | FileShare.Delete);
 
