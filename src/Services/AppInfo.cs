@@ -7,6 +7,8 @@ public static class AppInfo
 {
     public const string RepoUrl = "https://github.com/mitetra-droid/WebForge";
     public const string WebsiteUrl = "https://ralrodex.se/program/webforge/";
+    /// <summary>Where the website publishes the newest version (see Updates); tests point it at a server of their own.</summary>
+    public static string UpdateManifestUrl { get; set; } = WebsiteUrl + "update.json";
 
     /// <summary>
     /// Computed once at type initialisation and cached for the program's lifetime.
