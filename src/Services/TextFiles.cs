@@ -17,8 +17,8 @@ public static class TextFiles
         {
             using var stream = OpenShared(path, FileMode.Open, FileAccess.Read);
             // A byte order mark overrides UTF-8; without one the file is read as UTF-8 and
-            // CurrentEncoding reports UTF-8.
-            using var reader = new StreamReader(stream, Encoding.UTF8, detectEncodingFromByteOrderMarks: true);
+            // CurrentEncoding reports UTF-8 without a BOM, so saving does not add one.
+            using var reader = new StreamReader(stream, new UTF8Encoding(false), detectEncodingFromByteOrderMarks: true);
             resultText = reader.ReadToEnd();
             resultEnc = reader.CurrentEncoding;
         });
@@ -35,9 +35,9 @@ public static class TextFiles
             if (crlf) text = text.Replace("\r\n", "\n").Replace("\n", "\r\n");
 
             string tmp = path + ".webforge-tmp";
-            // The BOM is written only when the given encoding is UTF-8; every other code page is
-            // still written as UTF-8, without a BOM.
-            File.WriteAllText(tmp, text, new UTF8Encoding(encoding.CodePage == Encoding.UTF8.CodePage));
+            // The BOM is written only when the given encoding is UTF-8 with a BOM; every other code
+            // page is still written as UTF-8, without a BOM.
+            File.WriteAllText(tmp, text, new UTF8Encoding(encoding.CodePage == Encoding.UTF8.CodePage && encoding.GetPreamble().Length > 0));
             // Writing to a side file and then moving it over the target means a failed write never
             // leaves the target half written.
             File.Move(tmp, path, overwrite: true);
