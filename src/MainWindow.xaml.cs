@@ -69,7 +69,7 @@ public partial class MainWindow : Window
         _ = Dispatcher.InvokeAsync(async () =>
         {
             await Task.Delay(TimeSpan.FromSeconds(8));
-            if (IsVisible) await UpdateWindow.CheckAsync(this, background: true);
+            if (IsVisible) await UpdateWindow.CheckAsync(this, quiet: true);
         });
 
         bool opened = false;
@@ -87,7 +87,7 @@ public partial class MainWindow : Window
             // a command-line file if there is one.
             foreach (var f in s.SessionFiles.Where(File.Exists).ToList())
             {
-                EditorPage.OpenFile(f, activate: false);
+                EditorPage.OpenFile(f);
                 opened = true;
             }
         }
@@ -130,7 +130,7 @@ public partial class MainWindow : Window
             new("Ny fil från mall", "Ctrl+N", "\uE710", () => NavHome.IsChecked = true),
             new("Ny webbplats från mall", "", "\uE710", Go(EditorPage.CreateSiteFromTemplate)),
             new("Dela editorn (två filer sida vid sida)", "", "\uE8A9", Go(EditorPage.ToggleSplit)),
-            new("Uppdatera återanvändbara delar på alla sidor", "", "\uE895", Go(() => EditorPage.UpdatePartsEverywhere())),
+            new("Uppdatera återanvändbara delar på alla sidor", "", "\uE895", Go(() => EditorPage.UpdatePartsEverywhere(quiet: false))),
             new("Gör återanvändbar del av markeringen", "", "\uE8F1", Go(EditorPage.CreatePartFromSelection)),
             new("Öppna fil", "Ctrl+O", "\uE8E5", () => { if (EditorPage.PickFile()) ShowEditor(); }),
             new("Öppna mapp", "Ctrl+Shift+O", "\uE838", () => { if (EditorPage.PickFolder()) ShowEditor(); }),

@@ -33,7 +33,7 @@ public partial class EditorView
     /// <summary>Gör om den markerade koden till en del i mappen "delar" och ersätter markeringen med infogarknutan.</summary>
     public void CreatePartFromSelection()
     {
-        if (_active?.Language is not (LanguageKind.Html or LanguageKind.Racket))
+        if (_active?.Language is not (LanguageKind.Html or LanguageKind.Php))
             return;
         var selection = Editor.SelectedText;
         if (selection.Trim().Length == 0)

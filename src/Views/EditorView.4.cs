@@ -62,7 +62,7 @@ public partial class EditorView : UserControl
                 return;
             }
 
-            var (text, encoding) = ReadText(path);
+            var (text, encoding) = TextFiles.ReadText(path);
             // A NUL character is treated as a sign of binary content, and such a file is not
             // opened.
             if (text.Contains('\0'))
@@ -863,7 +863,7 @@ public partial class EditorView : UserControl
         }
 
         var name = match.Groups[1].Value;
-        if (VoidTags.Contains(name))
+        if (WebData.VoidTags.Contains(name))
         {
             return;
         }
@@ -892,9 +892,9 @@ public partial class EditorView : UserControl
             BorderThickness = new Thickness(1),
             Foreground = (Brush)FindResource("TextBrush"),
         };
-        foreach (var tag in HtmlTags)
+        foreach (var tag in WebData.HtmlTags)
         {
-            window.CompletionList.CompletionData.Add(new SimpleCompletion(tag, $"<{tag}>"));
+            window.CompletionList.CompletionData.Add(new SmartCompletion(tag, $"<{tag}>"));
         }
         window.Loaded += delegate
         {

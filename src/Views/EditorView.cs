@@ -48,7 +48,7 @@ public partial class EditorView : UserControl
         // The predicate is evaluated each time the renderer runs, so underlines follow the active
         // document's language when documents are switched.
         Editor.TextArea.TextView.BackgroundRenderers.Add(
-            new ColorUnderlineRenderer(() => _active?.Language is LanguageKind.Html or LanguageKind.PhpWeb or LanguageKind.Css));
+            new ColorUnderlineRenderer(() => _active?.Language is LanguageKind.Html or LanguageKind.Php or LanguageKind.Css));
         Editor.MouseHover += Editor_MouseHover;
         Editor.MouseHoverStopped += (_, _) => CloseImageTip();
         Editor.TextArea.TextView.ScrollOffsetChanged += (_, _) => CloseImageTip();
@@ -91,7 +91,7 @@ public partial class EditorView : UserControl
     {
         if (_active is null || !SettingsService.Current.AutoComplete) return;
         var lang = _active.Language;
-        bool html = lang is LanguageKind.Html or LanguageKind.PhpWeb;
+        bool html = lang is LanguageKind.Html or LanguageKind.Php;
         // Only the last 4000 characters are examined, so blocks and tags opened further back are
         // not seen.
         string before = TextBeforeCaret(4000);
@@ -336,7 +336,7 @@ public partial class EditorView : UserControl
     {
         var classes = new HashSet<string>(cached, StringComparer.Ordinal);
         // klasser från öppna dokument (även osparade) dyker också upp
-        foreach (var doc in Documents.Where(d => d.Language is LanguageKind.Html or LanguageKind.PhpWeb or LanguageKind.Css))
+        foreach (var doc in Documents.Where(d => d.Language is LanguageKind.Html or LanguageKind.Php or LanguageKind.Css))
             AddClasses(doc.Language == LanguageKind.Css
                 ? doc.Document.Text
                 : string.Join("\n", Regex.Matches(doc.Document.Text, "<style[^>]*>([\\s\\S]*?)</style>",

@@ -173,7 +173,7 @@ public partial class GitWindow : Window
         // before being joined with _folder.
         var path = Path.Combine(_folder, change.Path.Replace('/', Path.DirectorySeparatorChar));
         if (File.Exists(path))
-            _editor.OpenAt(path);
+            _editor.OpenAt(path, 0, 0);
     }
 
     /// <summary>

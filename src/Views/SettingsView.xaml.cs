@@ -76,7 +76,7 @@ public partial class SettingsView : UserControl
         s.JavaPath = JavaPathBox.Text.Trim().Trim('"');
         s.RestoreSession = RestoreSessionBox.IsChecked == true;
 
-        SettingsService.Save(applyFont: true);
+        SettingsService.Save(notify: true);
         SavedText.Visibility = Visibility.Visible;
         _savedTimer.Stop();
         _savedTimer.Start();
@@ -88,7 +88,7 @@ public partial class SettingsView : UserControl
         // again does nothing.
         if (sender is not RadioButton { Tag: string theme } || SettingsService.Current.Theme == theme) return;
         SettingsService.Current.Theme = theme;
-        SettingsService.Save(applyFont: false);
+        SettingsService.Save(notify: false);
         ThemeManager.Apply();
         // Status colours come from theme brushes, so they are set again after the theme changes.
         UpdateToolStatus();

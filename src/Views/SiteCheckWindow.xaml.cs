@@ -46,7 +46,7 @@ public partial class SiteCheckWindow : Window
             // The open texts are snapshotted on the UI thread before the background run, so
             // unsaved editor buffers are checked rather than only the files on disk.
             var openTexts = _editor.SnapshotOpenTexts();
-            _issues = await Task.Run(() => SiteChecker.Run(_root, openTexts));
+            _issues = await Task.Run(() => SiteChecker.Run(_root, openTexts, CancellationToken.None));
             BuildFilters();
             ApplyFilter();
             var errors = _issues.Count(i => i.Severity == IssueSeverity.Fel);
@@ -119,7 +119,7 @@ public partial class SiteCheckWindow : Window
         // Text files open in the editor at the issue's offset; other files are shown in the system
         // shell instead.
         if (TextFiles.IsTextFile(issue.File))
-            _editor.OpenAt(issue.File, issue.Offset);
+            _editor.OpenAt(issue.File, issue.Offset, 0);
         else
             Shell.Reveal(issue.File);
     }
