@@ -2,8 +2,8 @@ using Xunit;
 
 namespace WebForge.Tests;
 
-/// <summary>Tests that touch the static SettingsService.Current run one at a time.</summary>
+/// <summary>Tests that touch the static SettingsService run one at a time.</summary>
 [CollectionDefinition("Settings")]
-public class SettingsCollection
+public sealed class SettingsCollection
 {
 }
