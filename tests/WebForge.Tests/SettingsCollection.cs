@@ -2,8 +2,6 @@ using Xunit;
 
 namespace WebForge.Tests;
 
-/// <summary>Tests that touch the static SettingsService run one at a time.</summary>
+/// <summary>Tests touching the static SettingsService run one after another.</summary>
 [CollectionDefinition("Settings")]
-public sealed class SettingsCollection
-{
-}
+public class SettingsCollection {}
