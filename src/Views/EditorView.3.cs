@@ -592,7 +592,7 @@ namespace WebForge.Views
             // The document may have been closed since the rule list was built. In that case the
             // click does nothing.
             if (!Documents.Contains(doc)) return;
-            Activate(doc, reveal: false);
+            Activate(doc, false);
             // This runs at Loaded priority so the editor already holds the activated document's
             // text. The offset is clamped in case that text has become shorter.
             Dispatcher.InvokeAsync(() =>

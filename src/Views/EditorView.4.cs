@@ -320,7 +320,7 @@ public partial class EditorView : UserControl
                             return;
                         }
                     }
-                    await PreviewPhpAsync(doc, interactive: true);
+                    await PreviewPhpAsync(doc, useSavedFile: true);
                     break;
                 case LanguageKind.JavaScript:
                     await Pane.NavigateHtmlAsync(PreviewPages.JsConsole(doc.Document.Text, doc.Title),
