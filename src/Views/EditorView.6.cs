@@ -369,8 +369,6 @@ public partial class EditorView
 
     #endregion
 
-    private void DevTools_Click(object sender, RoutedEventArgs e) => EmbeddedPane.OpenDevTools();
-
     #region Släpp filer på editorn
 
     private void Editor_PreviewDragOver(object sender, DragEventArgs e)
