@@ -23,7 +23,6 @@ public sealed class HistoryEntry
 public static class HistoryService
 {
     const string Stamp = "yyyyMMdd-HHmmss-fffffff";
-    const int MaxVersions = 100;
 
     internal static readonly Dictionary<string, string> ReasonText = new()
     {
@@ -61,9 +60,6 @@ public static class HistoryService
         Directory.CreateDirectory(folder);
         var name = time.ToString(Stamp, CultureInfo.InvariantCulture) + "_" + reason + "_" + SafeName(displayName);
         TextFiles.WriteTextAtomic(Path.Combine(folder, name), text, new UTF8Encoding(false));
-
-        foreach (var old in entries.Skip(MaxVersions - 1))
-            File.Delete(old.Path);
     }
 
     /// <summary>The stored versions, newest first.</summary>

@@ -44,7 +44,7 @@ public static class ProjectSearch
         if (options.WholeWord) pattern = @"(?<!\w)(?:" + pattern + @")(?!\w)";
         var flags = RegexOptions.Multiline | RegexOptions.CultureInvariant |
                     (options.MatchCase ? RegexOptions.None : RegexOptions.IgnoreCase);
-        return new Regex(pattern, flags, TimeSpan.FromSeconds(2));
+        return new Regex(pattern, flags);
     }
 
     /// <summary>The replacement text as Regex.Replace reads it: "$" is literal unless a regex is used.</summary>
