@@ -59,14 +59,12 @@ public static class ImageOptimizer
 
     private static readonly string[] Extensions = [".jpg", ".jpeg", ".png"];
 
-    /// <summary>The JPEG and PNG files under root, by relative path; hidden folders (.git) are skipped.</summary>
+    /// <summary>The JPEG and PNG files of the project (TextFiles.EnumerateProjectFiles), by relative path.</summary>
     public static List<ImageCandidate> Scan(string root)
     {
-        var options = new EnumerationOptions { RecurseSubdirectories = true, IgnoreInaccessible = true, AttributesToSkip = FileAttributes.Hidden | FileAttributes.System };
-        return new DirectoryInfo(root).EnumerateFiles("*", options)
-            .Where(f => Extensions.Contains(f.Extension.ToLowerInvariant())
-                        && !f.FullName.Contains(System.IO.Path.DirectorySeparatorChar + "node_modules" + System.IO.Path.DirectorySeparatorChar))
-            .Select(f => new ImageCandidate(f.FullName, System.IO.Path.GetRelativePath(root, f.FullName).Replace('\\', '/'), f.Length))
+        return TextFiles.EnumerateProjectFiles(root)
+            .Where(f => Extensions.Contains(System.IO.Path.GetExtension(f).ToLowerInvariant()))
+            .Select(f => new ImageCandidate(f, System.IO.Path.GetRelativePath(root, f).Replace('\\', '/'), new FileInfo(f).Length))
             .OrderBy(c => c.RelativePath, StringComparer.OrdinalIgnoreCase)
             .ToList();
     }

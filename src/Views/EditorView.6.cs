@@ -257,18 +257,13 @@ public partial class EditorView
                      .Where(TextFiles.IsTextFile).OrderBy(f => f, StringComparer.OrdinalIgnoreCase).Take(60))
         {
             string name = Path.GetRelativePath(folder, file).Replace('\\', '/');
-            string path = file;
             l.Add(new InsertItem(group, "\uE8A5", name, "Infogar delen – sidan uppdateras när du sparar delen", () =>
             {
-                string text;
-                try { text = TextFiles.ReadText(path).Text; }
-                catch (Exception ex)
-                {
-                    MessageBox.Show(Window.GetWindow(this), "Kunde inte läsa delen:\n\n" + ex.Message, "WebForge",
-                        MessageBoxButton.OK, MessageBoxImage.Warning);
-                    return;
-                }
-                InsertSnippet(PartsService.BuildBlock(name, text) + "§", true);
+                // The same loading as when parts are updated on the pages.
+                if (PartsService.LoadPart(root, name, new()) is { } text)
+                    InsertSnippet(PartsService.BuildBlock(name, text) + "§", true);
+                else
+                    StatusMessage?.Invoke("Kunde inte läsa delen " + name);
             }));
         }
     }
