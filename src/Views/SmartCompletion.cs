@@ -1,4 +1,3 @@
-using System.Windows.Media;
 using System.Windows.Threading;
 using ICSharpCode.AvalonEdit.CodeCompletion;
 using ICSharpCode.AvalonEdit.Document;
@@ -28,7 +27,6 @@ public sealed class SmartCompletion : ICompletionData
         _onAccept = onAccept;
     }
 
-    public ImageSource? Image => null;
     public string Text { get; }
     public object Content => Text;
     public object Description { get; }

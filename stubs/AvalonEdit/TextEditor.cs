@@ -39,12 +39,8 @@ public readonly record struct TextViewPosition(int Line, int Column)
 /// <summary>The editor control: a TextArea (a text box) showing a TextDocument.</summary>
 public class TextEditor : Control
 {
-    public static readonly DependencyProperty LineNumbersForegroundProperty = DependencyProperty.Register(
-        nameof(LineNumbersForeground), typeof(Brush), typeof(TextEditor), new FrameworkPropertyMetadata(Brushes.Gray));
-
     private readonly DispatcherTimer _hoverTimer;
     private TextDocument _document;
-    private TextEditorOptions _options = new();
     private Point _hoverPoint;
     private bool _hovering;
 
@@ -57,7 +53,7 @@ public class TextEditor : Control
 
     public TextEditor()
     {
-        TextArea = new TextArea { Options = _options };
+        TextArea = new TextArea();
         foreach (var property in new[] { BackgroundProperty, ForegroundProperty, PaddingProperty,
                      BorderBrushProperty, BorderThicknessProperty, ContextMenuProperty })
             TextArea.SetBinding(property, new Binding(property.Name) { Source = this });
@@ -119,11 +115,7 @@ public class TextEditor : Control
     /// <summary>Kept for the callers; the stand-in shows no colours.</summary>
     public IHighlightingDefinition? SyntaxHighlighting { get; set; }
 
-    public TextEditorOptions Options
-    {
-        get => _options;
-        set => TextArea.Options = _options = value ?? new TextEditorOptions();
-    }
+    public TextEditorOptions Options => TextArea.Options;
 
     public bool IsReadOnly
     {
@@ -133,12 +125,6 @@ public class TextEditor : Control
 
     /// <summary>Kept for the callers; the stand-in draws no line number margin.</summary>
     public bool ShowLineNumbers { get; set; }
-
-    public Brush LineNumbersForeground
-    {
-        get => (Brush)GetValue(LineNumbersForegroundProperty);
-        set => SetValue(LineNumbersForegroundProperty, value);
-    }
 
     public bool WordWrap
     {
@@ -164,29 +150,11 @@ public class TextEditor : Control
         set => TextArea.Caret.Offset = value;
     }
 
-    public int SelectionStart
-    {
-        get => TextArea.SelectionStart;
-        set => Select(value, SelectionLength);
-    }
+    public int SelectionStart => TextArea.SelectionStart;
 
-    public int SelectionLength
-    {
-        get => TextArea.SelectionLength;
-        set => Select(SelectionStart, value);
-    }
+    public int SelectionLength => TextArea.SelectionLength;
 
-    /// <summary>Setting replaces the selection in the document and selects the new text.</summary>
-    public string SelectedText
-    {
-        get => TextArea.SelectedText;
-        set
-        {
-            var start = SelectionStart;
-            Document.Replace(start, SelectionLength, value ?? "");
-            Select(start, (value ?? "").Length);
-        }
-    }
+    public string SelectedText => TextArea.SelectedText;
 
     public double VerticalOffset => TextArea.VerticalOffset;
 

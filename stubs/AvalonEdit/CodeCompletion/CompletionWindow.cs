@@ -5,7 +5,6 @@ using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Input;
 using System.Windows.Interop;
-using System.Windows.Media;
 using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Editing;
 
@@ -14,7 +13,6 @@ namespace ICSharpCode.AvalonEdit.CodeCompletion;
 /// <summary>One entry of a completion list.</summary>
 public interface ICompletionData
 {
-    ImageSource? Image { get; }
     string Text { get; }
     object Content { get; }
     object Description { get; }

@@ -27,10 +27,8 @@ public class TextSegment : ISegment
 /// <summary>Read access to a text.</summary>
 public interface ITextSource
 {
-    string Text { get; }
     int TextLength { get; }
     char GetCharAt(int offset);
-    string GetText(int offset, int length);
 }
 
 /// <summary>A position as 1-based line and column.</summary>
@@ -52,7 +50,6 @@ public sealed class DocumentLine : ISegment
     public int Length { get; }
     public int DelimiterLength { get; }
     public int EndOffset => Offset + Length;
-    public int TotalLength => Length + DelimiterLength;
 }
 
 /// <summary>One change: RemovalLength characters at Offset were replaced by InsertedText.</summary>
@@ -120,10 +117,6 @@ public sealed class TextDocument : ITextSource
     public string GetText(ISegment segment) => GetText(segment.Offset, segment.Length);
 
     public void Insert(int offset, string text) => Replace(offset, 0, text);
-
-    public void Remove(int offset, int length) => Replace(offset, length, "");
-
-    public void Replace(ISegment segment, string text) => Replace(segment.Offset, segment.Length, text);
 
     public void Replace(int offset, int length, string text)
     {

@@ -68,7 +68,7 @@ public class TextArea : TextBox
         }
     }
 
-    public TextEditorOptions Options { get; set; } = new();
+    public TextEditorOptions Options { get; } = new();
     public Caret Caret { get; }
     public TextView TextView { get; }
     public Brush? SelectionForeground { get; set; }
@@ -152,6 +152,7 @@ public class TextArea : TextBox
         if (_pushing)
         {
             _pushing = false;
+            TextView.Redraw();
             return;
         }
         int start = SelectionStart, end = start + SelectionLength, caret = CaretIndex;
@@ -200,6 +201,18 @@ public class TextArea : TextBox
             var indent = _document.GetText(TextUtilities.GetLeadingWhitespace(_document, line));
             indent = indent[..Math.Min(indent.Length, SelectionStart - line.Offset)];
             ReplaceSelection(TextUtilities.GetNewLineFromDocument(_document, line.LineNumber) + indent);
+            e.Handled = true;
+        }
+        else if (e.Key == Key.Space)
+        {
+            // The box inserts a space without text input events, so it is typed here like other text.
+            var args = new TextCompositionEventArgs(Keyboard.PrimaryDevice, new TextComposition(InputManager.Current, this, " "));
+            TextEntering?.Invoke(this, args);
+            if (!args.Handled)
+            {
+                ReplaceSelection(" ");
+                TextEntered?.Invoke(this, args);
+            }
             e.Handled = true;
         }
     }
@@ -269,11 +282,7 @@ public class Caret
         set => Location = new TextLocation(value, Column);
     }
 
-    public int Column
-    {
-        get => Location.Column;
-        set => Location = new TextLocation(Line, value);
-    }
+    public int Column => Location.Column;
 
     public Brush CaretBrush
     {

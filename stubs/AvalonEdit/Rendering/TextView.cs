@@ -1,6 +1,7 @@
 // Part of a plain stand-in for the editor control package (ICSharpCode.AvalonEdit), which no registry here serves.
 using System.Collections.ObjectModel;
 using System.Windows;
+using System.Windows.Documents;
 using System.Windows.Media;
 using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Editing;
@@ -15,7 +16,7 @@ public enum KnownLayer
     Caret,
 }
 
-/// <summary>Draws behind the text. The stand-in keeps renderers but never paints them.</summary>
+/// <summary>Draws with the text. The stand-in paints every renderer over the text box, whatever its layer.</summary>
 public interface IBackgroundRenderer
 {
     KnownLayer Layer { get; }
@@ -40,18 +41,32 @@ public class TextView
 {
     private readonly TextArea _area;
     private ReadOnlyCollection<VisualLine>? _visualLines;
+    private RendererAdorner? _adorner;
 
     internal TextView(TextArea area)
     {
         _area = area;
+        // The renderers paint on an adorner over the box, which lives while the box is in a window.
+        area.Loaded += (_, _) =>
+        {
+            if (_adorner is null && AdornerLayer.GetAdornerLayer(area) is { } layer)
+                layer.Add(_adorner = new RendererAdorner(this, area));
+        };
+        area.Unloaded += (_, _) =>
+        {
+            if (_adorner is not null)
+                (VisualTreeHelper.GetParent(_adorner) as AdornerLayer)?.Remove(_adorner);
+            _adorner = null;
+        };
     }
+
+    internal TextArea Area => _area;
 
     public IList<IBackgroundRenderer> BackgroundRenderers { get; } = new List<IBackgroundRenderer>();
     public TextDocument Document => _area.Document;
     public Brush? CurrentLineBackground { get; set; }
     public Pen? CurrentLineBorder { get; set; }
     public Brush? LinkTextForegroundBrush { get; set; }
-    public Vector ScrollOffset => new(_area.HorizontalOffset, _area.VerticalOffset);
     public bool VisualLinesValid => _visualLines is not null;
 
     public event EventHandler? ScrollOffsetChanged;
@@ -88,19 +103,56 @@ public class TextView
     public void Redraw()
     {
         _visualLines = null;
-        _area.InvalidateVisual();
+        _adorner?.InvalidateVisual();
     }
 
     internal void OnScrollChanged()
     {
-        _visualLines = null;
+        Redraw();
         ScrollOffsetChanged?.Invoke(this, EventArgs.Empty);
+    }
+
+    /// <summary>Lets every background renderer draw; the visible lines are collected afresh, as the box may have been resized.</summary>
+    internal void Render(DrawingContext drawingContext)
+    {
+        _visualLines = null;
+        foreach (var renderer in BackgroundRenderers)
+            renderer.Draw(this, drawingContext);
+    }
+
+    /// <summary>Paints the background renderers over the text box, clipped to it.</summary>
+    private sealed class RendererAdorner : Adorner
+    {
+        private readonly TextView _view;
+
+        internal RendererAdorner(TextView view, UIElement area) : base(area)
+        {
+            _view = view;
+            IsHitTestVisible = false;
+        }
+
+        protected override void OnRender(DrawingContext drawingContext)
+        {
+            drawingContext.PushClip(new RectangleGeometry(new Rect(AdornedElement.RenderSize)));
+            _view.Render(drawingContext);
+            drawingContext.Pop();
+        }
     }
 }
 
-/// <summary>Rectangles of a segment on screen; the stand-in does not paint, so it gives none.</summary>
+/// <summary>Rectangles of a segment on screen, in the text box's coordinates.</summary>
 public static class BackgroundGeometryBuilder
 {
-    public static IEnumerable<Rect> GetRectsForSegment(TextView textView, ISegment segment, bool extendToFullWidthAtLineEnd = false)
-        => Enumerable.Empty<Rect>();
+    /// <summary>The rectangle of a segment on one visual line, from the box's character positions; other segments give none.</summary>
+    public static IEnumerable<Rect> GetRectsForSegment(TextView textView, ISegment segment)
+    {
+        if (segment.Length <= 0)
+            return [];
+        var start = textView.Area.GetRectFromCharacterIndex(segment.Offset);
+        // The trailing edge of the last character stays on that character's line, also where the box wraps.
+        var end = textView.Area.GetRectFromCharacterIndex(segment.EndOffset - 1, true);
+        if (start.IsEmpty || end.IsEmpty || Math.Abs(start.Top - end.Top) > 0.5 || end.Left < start.Left)
+            return [];
+        return [new Rect(start.Left, start.Top, end.Left - start.Left, start.Height)];
+    }
 }

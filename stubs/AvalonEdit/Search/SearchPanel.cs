@@ -63,14 +63,6 @@ public class SearchPanel
         }));
     }
 
-    public bool IsClosed => _box.Visibility != Visibility.Visible;
-
-    public string SearchPattern
-    {
-        get => _input.Text;
-        set => _input.Text = value;
-    }
-
     public static SearchPanel Install(TextEditor editor) => new(editor);
 
     /// <summary>Shows the box; a selection on one line becomes the search text.</summary>

@@ -4,7 +4,7 @@ using System.Xml.Linq;
 
 namespace ICSharpCode.AvalonEdit.Highlighting.Xshd;
 
-/// <summary>Reads .xshd syntax definitions. Only the name is taken; the stand-in paints no colours.</summary>
+/// <summary>Reads .xshd syntax definitions. Only the root and its name are checked; the stand-in paints no colours.</summary>
 public static class HighlightingLoader
 {
     private static readonly XNamespace Namespace = "http://icsharpcode.net/sharpdevelop/syntaxdefinition/2008";
@@ -19,11 +19,10 @@ public static class HighlightingLoader
         var name = (string?)root.Attribute("name");
         if (string.IsNullOrWhiteSpace(name))
             throw new InvalidOperationException("Syntaxdefinitionen saknar namn.");
-        return new XshdDefinition(name);
+        return new XshdDefinition();
     }
 
-    private sealed record XshdDefinition(string Name) : IHighlightingDefinition
+    private sealed class XshdDefinition : IHighlightingDefinition
     {
-        public override string ToString() => Name;
     }
 }
