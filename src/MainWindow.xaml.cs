@@ -83,8 +83,8 @@ public partial class MainWindow : Window
                 EditorPage.OpenFolder(s.SessionFolder);
                 opened = true;
             }
-            // Session files are opened without activating them, so the tab that ends up active is
-            // a command-line file if there is one.
+            // Each session file is activated as it opens, so the last one ends up active unless a
+            // command-line file follows.
             foreach (var f in s.SessionFiles.Where(File.Exists).ToList())
             {
                 EditorPage.OpenFile(f);

@@ -10,7 +10,9 @@ public static class PreviewPages
     /// A page that runs the script and lists what it writes with console.log, info, warn and
     /// error, and its uncaught errors.
     /// </summary>
-    public static string JsConsole(string code, string title) => $$"""
+    public static string JsConsole(string code, string title)
+    {
+        var page = $$"""
         <!DOCTYPE html>
         <html lang="sv">
         <head>
@@ -29,7 +31,8 @@ public static class PreviewPages
         <div id="wf-konsol"><div class="tom">Skriptet har inte skrivit något med console.log ännu.</div></div>
         <script>
         (function () {
-            var box = document.getElementById('wf-konsol'), empty = true;
+            // Error line numbers count from the top of this page; the user's code starts on line first.
+            var box = document.getElementById('wf-konsol'), empty = true, first = {{FirstMark}};
             function show(v) {
                 if (typeof v === 'string') return v;
                 if (v instanceof Error) return v.stack || String(v);
@@ -47,17 +50,24 @@ public static class PreviewPages
                 console[level] = function () { write(level, arguments); original.apply(console, arguments); };
             });
             window.addEventListener('error', function (e) {
-                write('error', ['Fel: ' + e.message + (e.lineno ? ' (rad ' + e.lineno + ')' : '')]);
+                write('error', ['Fel: ' + e.message + (e.lineno ? ' (rad ' + (e.lineno - first + 1) + ')' : '')]);
             });
             window.addEventListener('unhandledrejection', function (e) { write('error', ['Ohanterat fel: ', e.reason]); });
         })();
         </script>
         <script>
-        {{EscapeEnd(code, "script")}}
+        {{CodeMark}}
         </script>
         </body>
         </html>
         """;
+        int at = page.IndexOf(CodeMark, StringComparison.Ordinal);
+        var first = page.AsSpan(0, at).Count('\n') + 1;
+        return page[..at].Replace(FirstMark, first.ToString()) + EscapeEnd(code, "script") + page[(at + CodeMark.Length)..];
+    }
+
+    private const string FirstMark = "/*wf-rad*/";
+    private const string CodeMark = "/*wf-kod*/";
 
     /// <summary>A sample page of common elements styled by the stylesheet.</summary>
     public static string CssDemo(string css) => $$"""

@@ -16,6 +16,8 @@ public static class SyncService
 {
     private const string Conflict = "Ändrad på båda ställena sedan förra synken – webbplatsens version skrivs över";
     private const string Differs = "Skiljer sig från webbplatsens version – ingen tidigare synk visar vilken som är nyast";
+    // The PHP live preview's temporary copies of unsaved pages are left out on both sides.
+    private const string PreviewCopy = ".wf-preview-";
 
     /// <summary>Every file below root on the server, recursively (.git folders are left out).</summary>
     public static async Task<List<RemoteEntry>> ListRemoteAsync(IRemoteClient client, string root, IProgress<string>? progress, CancellationToken token)
@@ -72,11 +74,11 @@ public static class SyncService
         foreach (var path in Directory.EnumerateFiles(localRoot, "*", options))
         {
             var rel = Path.GetRelativePath(localRoot, path).Replace('\\', '/');
-            if (!rel.Split('/').Contains(".git"))
+            if (!rel.Split('/').Contains(".git") && !Path.GetFileName(path).StartsWith(PreviewCopy, StringComparison.Ordinal))
                 local[rel] = new FileInfo(path);
         }
         var onServer = new Dictionary<string, RemoteEntry>();
-        foreach (var entry in remote.Where(e => !e.IsDirectory))
+        foreach (var entry in remote.Where(e => !e.IsDirectory && !e.Name.StartsWith(PreviewCopy, StringComparison.Ordinal)))
         {
             if (site.Root == "/") onServer[entry.FullPath.TrimStart('/')] = entry;
             else if (entry.FullPath.StartsWith(site.Root + "/", StringComparison.Ordinal)) onServer[entry.FullPath[(site.Root.Length + 1)..]] = entry;

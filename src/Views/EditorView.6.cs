@@ -307,7 +307,6 @@ public partial class EditorView
         l.Add(new InsertItem("Java", "\uE8A5", "Metod", "static-metod", () => InsertSnippet("static void §metod() {\n    {sel:}\n}", true)));
         l.Add(new InsertItem("Java", "\uE8FD", "for-loop", "Räknande loop", () => InsertSnippet("for (int i = 0; i < §10; i++) {\n    \n}", true)));
         l.Add(new InsertItem("Java", "\uE8FD", "if-sats", "Villkor", () => InsertSnippet("if (§villkor) {\n    {sel:}\n}", true)));
-        l.Add(new InsertItem("Java", "\uE765", "Läs in en rad", "Läser text från tangentbordet", () => InsertSnippet("java.util.Scanner in = new java.util.Scanner(System.in);\nString rad = in.nextLine();§", true)));
     }
 
     #endregion

@@ -56,6 +56,9 @@ public class PreviewInstrumentationTests
         Assert.Contains("console.log('<\\/script>'); console.warn(1); console.error(2);", js);
         Assert.Contains("a&lt;b.js", js);
         Assert.All(new[] { "'log'", "'info'", "'warn'", "'error'", "addEventListener('error'" }, s => Assert.Contains(s, js));
+        // Error lines are counted from the user's first line.
+        var first = int.Parse(Regex.Match(js, @"first = (\d+);").Groups[1].Value);
+        Assert.StartsWith("console.log(", js.Split('\n')[first - 1]);
 
         var css = PreviewPages.CssDemo("p::after { content: '</STYLE>'; }");
         Assert.Contains("content: '<\\/STYLE>'", css);

@@ -67,6 +67,18 @@ public class RemoteClientTests : IClassFixture<RemoteServers>, IDisposable
     }
 
     [Fact]
+    public async Task FtpClientTakesOverlappingCallsInTurn()
+    {
+        // The editor's tree, the preview and the sync share one client and overlap their calls.
+        var site = _servers.Site("FTP");
+        using var client = RemoteClientFactory.Create(site);
+        await client.ConnectAsync();
+        await Task.WhenAll(client.UploadAsync(LocalFile("a.txt", "a"), site.Root + "/a.txt"),
+            client.UploadAsync(LocalFile("b.txt", "b"), site.Root + "/b.txt"));
+        Assert.Equal(new[] { "a.txt", "b.txt" }, (await client.ListAsync(site.Root)).Select(e => e.Name).Order());
+    }
+
+    [Fact]
     public async Task FtpsRefusesAnUntrustedCertificateUnlessTheSiteAcceptsAny()
     {
         var site = _servers.Site("FTPS");

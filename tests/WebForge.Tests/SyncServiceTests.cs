@@ -98,7 +98,8 @@ public class SyncServiceTests : IClassFixture<RemoteServers>, IDisposable
     {
         var site = _servers.Site("FTP");
         site.LocalFolder = _local;
-        foreach (var rel in new[] { "index.html", "css/site.css", "css/img/logo.png", ".git/config" })
+        // .htaccess syncs; the live preview's copy of an unsaved page is listed but never synced.
+        foreach (var rel in new[] { "index.html", "css/site.css", "css/img/logo.png", ".git/config", ".htaccess", "css/.wf-preview-x.php" })
         {
             var path = Path.Combine(_servers.FtpHome, site.Root.TrimStart('/'), rel);
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
@@ -110,9 +111,9 @@ public class SyncServiceTests : IClassFixture<RemoteServers>, IDisposable
 
         var files = await SyncService.ListRemoteAsync(client, site.Root, null, CancellationToken.None);
 
-        Assert.Equal(new[] { "/css/img/logo.png", "/css/site.css", "/index.html" }.Select(p => site.Root + p),
+        Assert.Equal(new[] { "/.htaccess", "/css/.wf-preview-x.php", "/css/img/logo.png", "/css/site.css", "/index.html" }.Select(p => site.Root + p),
             files.Select(f => f.FullPath).Order(StringComparer.Ordinal));
         var result = SyncService.Compare(site, _local, files, new Dictionary<string, SyncRecord>());
-        Assert.Equal((0, 0, 3), (result.Uploads.Count, result.Downloads.Count, result.Unchanged));
+        Assert.Equal((0, 0, 4), (result.Uploads.Count, result.Downloads.Count, result.Unchanged));
     }
 }

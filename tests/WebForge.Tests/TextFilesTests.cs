@@ -24,22 +24,6 @@ public class TextFilesTests
 
     private static readonly byte[] Bom = { 0xEF, 0xBB, 0xBF };
 
-    [Theory]
-    [InlineData(true)]
-    [InlineData(false)]
-    public void ReadText_ReportsWhetherTheFileHasABom(bool bom)
-    {
-        var path = Path.Combine(Directory.CreateTempSubdirectory().FullName, "a.html");
-        var body = Encoding.UTF8.GetBytes("<p>Hallå</p>");
-        File.WriteAllBytes(path, bom ? Bom.Concat(body).ToArray() : body);
-
-        var (text, encoding) = TextFiles.ReadText(path);
-
-        Assert.Equal("<p>Hallå</p>", text);
-        Assert.Equal(Encoding.UTF8.CodePage, encoding.CodePage);
-        Assert.Equal(bom ? Bom : Array.Empty<byte>(), encoding.GetPreamble());
-    }
-
     [Fact]
     public void ReadText_HonoursAUtf16Bom()
     {

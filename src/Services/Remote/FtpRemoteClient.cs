@@ -8,6 +8,9 @@ namespace WebForge.Services.Remote;
 public sealed class FtpRemoteClient : IRemoteClient
 {
     private readonly AsyncFtpClient _ftp;
+    // FluentFTP runs one command at a time on its connection, and the editor's tree, the preview and
+    // the sync share this client, so every operation waits its turn.
+    private readonly SemaphoreSlim _turn = new(1, 1);
 
     public SiteProfile Site { get; }
 
@@ -22,14 +25,14 @@ public sealed class FtpRemoteClient : IRemoteClient
         _ftp.ValidateCertificate += (_, e) => e.Accept = e.PolicyErrors == SslPolicyErrors.None;
     }
 
-    public Task ConnectAsync() => _ftp.Connect();
+    public Task ConnectAsync() => InTurn(() => _ftp.Connect());
 
     public async Task<IReadOnlyList<RemoteEntry>> ListAsync(string folder)
     {
         FtpListItem[] items;
         try
         {
-            items = await _ftp.GetListing(folder);
+            items = await InTurn(() => _ftp.GetListing(folder));
         }
         // 550 is the usual answer for a missing folder; some servers (pyftpdlib) answer 501.
         catch (FtpCommandException ex) when (ex.CompletionCode is "550" or "501")
@@ -45,24 +48,43 @@ public sealed class FtpRemoteClient : IRemoteClient
     public async Task DownloadAsync(string remotePath, string localPath)
     {
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(localPath))!);
-        if (await _ftp.DownloadFile(localPath, remotePath, FtpLocalExists.Overwrite) != FtpStatus.Success)
+        if (await InTurn(() => _ftp.DownloadFile(localPath, remotePath, FtpLocalExists.Overwrite)) != FtpStatus.Success)
             throw new IOException("Kunde inte hämta " + remotePath);
     }
 
     public async Task UploadAsync(string localPath, string remotePath)
     {
-        if (await _ftp.UploadFile(localPath, remotePath, FtpRemoteExists.Overwrite, createRemoteDir: true) != FtpStatus.Success)
+        if (await InTurn(() => _ftp.UploadFile(localPath, remotePath, FtpRemoteExists.Overwrite, createRemoteDir: true)) != FtpStatus.Success)
             throw new IOException("Kunde inte ladda upp " + remotePath);
     }
 
-    public Task CreateDirectoryAsync(string path) => _ftp.CreateDirectory(path, force: true);
+    public Task CreateDirectoryAsync(string path) => InTurn(() => _ftp.CreateDirectory(path, force: true));
 
-    public Task RenameAsync(string from, string to) => _ftp.Rename(from, to);
+    public Task RenameAsync(string from, string to) => InTurn(() => _ftp.Rename(from, to));
 
-    public Task DeleteFileAsync(string path) => _ftp.DeleteFile(path);
+    public Task DeleteFileAsync(string path) => InTurn(() => _ftp.DeleteFile(path));
 
     // FluentFTP removes the folder's contents first.
-    public Task DeleteDirectoryAsync(string path) => _ftp.DeleteDirectory(path);
+    public Task DeleteDirectoryAsync(string path) => InTurn(() => _ftp.DeleteDirectory(path));
 
     public void Dispose() => _ftp.Dispose();
+
+    private async Task<T> InTurn<T>(Func<Task<T>> operation)
+    {
+        await _turn.WaitAsync();
+        try
+        {
+            return await operation();
+        }
+        finally
+        {
+            _turn.Release();
+        }
+    }
+
+    private Task InTurn(Func<Task> operation) => InTurn(async () =>
+    {
+        await operation();
+        return true;
+    });
 }
