@@ -3,6 +3,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
+using WebForge.Services;
 using WebForge.Services.Remote;
 
 namespace WebForge.Tests;
@@ -48,14 +49,14 @@ public sealed class RemoteServers : IDisposable
         using var cert = request.CreateSelfSigned(DateTimeOffset.Now.AddDays(-1), DateTimeOffset.Now.AddDays(1));
         File.WriteAllText(Path.Combine(_dir, "cert.pem"), cert.ExportCertificatePem() + "\n" + rsa.ExportPkcs8PrivateKeyPem() + "\n");
         File.WriteAllText(Path.Combine(_dir, "ftp.py"), FtpScript);
-        _ftpPort = FreePort();
+        _ftpPort = PhpServer.FreePort();
         Start("/usr/bin/python3", Path.Combine(_dir, "ftp.py"), _ftpPort.ToString(), FtpHome, Path.Combine(_dir, "cert.pem"));
 
         string key = Path.Combine(_dir, "host_ed25519");
         Run("ssh-keygen", "-q", "-t", "ed25519", "-N", "", "-f", key);
         HostKeyFingerprint = Run("ssh-keygen", "-l", "-E", "sha256", "-f", key + ".pub").Split(' ')[1]["SHA256:".Length..];
         Directory.CreateDirectory("/run/sshd");
-        _sshPort = FreePort();
+        _sshPort = PhpServer.FreePort();
         File.WriteAllText(Path.Combine(_dir, "sshd_config"), $"""
             ListenAddress 127.0.0.1
             Port {_sshPort}
@@ -77,15 +78,6 @@ public sealed class RemoteServers : IDisposable
     public SiteProfile Site(string protocol) => protocol == "SFTP"
         ? new SiteProfile { Name = "Test", Protocol = protocol, Host = "127.0.0.1", Port = _sshPort, User = "wftest", Password = "wftest-pass", RemoteRoot = SshRoot + "/" + Guid.NewGuid().ToString("N") }
         : new SiteProfile { Name = "Test", Protocol = protocol, Host = "127.0.0.1", Port = _ftpPort, User = "wf", Password = "wf-pass", RemoteRoot = "/" + Guid.NewGuid().ToString("N"), AcceptAnyCertificate = true };
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
 
     private void Start(string file, params string[] args)
     {
