@@ -56,12 +56,13 @@ public static class CodeFormatter
             }
             if (inBlock)
             {
-                var (closing, net) = Braces(line, ref inBlockComment);
+                var css = language == LanguageKind.Css || blockEnd == "</style";
+                // continuation lines of block comments line up under the opening "/*"
+                var prefix = line.StartsWith('*') && inBlockComment ? " " : "";
+                var (closing, net) = Braces(line, css, ref inBlockComment);
                 // Leading closers outdent their own line, e.g. blockDepth 2 and a line starting
                 // "})" gives indent depth + 0.
                 var indent = depth + Math.Max(0, blockDepth - closing);
-                // continuation lines of block comments line up under the opening "/*"
-                var prefix = line.StartsWith('*') ? " " : "";
                 result.Add(Repeat(unit, indent) + prefix + line);
                 blockDepth = Math.Max(0, blockDepth + net);
                 // The block can also end mid-line; only HTML end tags pop the tag depth, because
@@ -116,7 +117,7 @@ public static class CodeFormatter
     }
 
     // Leading closers and net bracket balance of a line; strings and comments are skipped.
-    private static (int Closing, int Net) Braces(string line, ref bool inBlockComment)
+    private static (int Closing, int Net) Braces(string line, bool css, ref bool inBlockComment)
     {
         var closing = 0;
         var net = 0;
@@ -141,8 +142,9 @@ public static class CodeFormatter
                 continue;
             }
             if (c == '/' && next == '*') { inBlockComment = true; i++; continue; }
-            // A line comment ends the scan, so brackets after it are ignored.
-            if (c == '/' && next == '/') break;
+            // A line comment ends the scan, so brackets after it are ignored; CSS has none, so
+            // "//" in url(http://…) is plain text there.
+            if (c == '/' && next == '/' && !css) break;
             // Strings count as content, so a closer after them is not a leading closer.
             if (c is '"' or '\'' or '`') { quote = c; opens = true; continue; }
             if (c is '(' or '[' or '{') { net++; opens = true; continue; }

@@ -476,7 +476,7 @@ public partial class EditorView
 
         site.Name = form.GetText("name").Length > 0 ? form.GetText("name") : host;
         site.Protocol = protocol.Length > 0 ? protocol : "FTPS";
-        site.Host = host.Replace("ftp://", "").Replace("sftp://", "").TrimEnd('/');
+        site.Host = host.Replace("sftp://", "").Replace("ftp://", "").TrimEnd('/');
         // Port 0 means "use the protocol default". Anything empty, non-numeric or outside 1–65535
         // becomes 0.
         site.Port = int.TryParse(form.GetText("port"), out int port) && port > 0 && port < 65536 ? port : 0;

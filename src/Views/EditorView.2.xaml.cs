@@ -323,10 +323,13 @@ public partial class EditorView : UserControl
             // The extension is kept so that TextFiles.ReadText sees the same kind of file as on
             // the server. The Guid keeps concurrent backups apart.
             var temp = Path.Combine(Path.GetTempPath(), "WebForge", Guid.NewGuid().ToString("N") + Path.GetExtension(remote.RemotePath));
-            await client.DownloadAsync(remote.RemotePath, temp);
-            var text = TextFiles.ReadText(temp).Item1;
-            HistoryService.Record(HistoryService.KeyForRemote(remote.SiteId, remote.RemotePath), doc.Title, text, "server-fore-uppladdning");
-            File.Delete(temp);
+            try
+            {
+                await client.DownloadAsync(remote.RemotePath, temp);
+                var text = TextFiles.ReadText(temp).Item1;
+                HistoryService.Record(HistoryService.KeyForRemote(remote.SiteId, remote.RemotePath), doc.Title, text, "server-fore-uppladdning");
+            }
+            finally { File.Delete(temp); }
         }
         catch { }
     }

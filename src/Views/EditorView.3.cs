@@ -436,7 +436,7 @@ namespace WebForge.Views
 
             // Behåll mellanrum och radbrytningar runt texten – de brukar vara indrag.
             var leading = existing[..(existing.Length - existing.TrimStart().Length)];
-            var trailing = existing[existing.TrimEnd().Length..];
+            var trailing = existing[(leading.Length + existing.Trim().Length)..];
             var encoded = WebUtility.HtmlEncode(newText.Trim())
                 .Replace("&#39;", "'").Replace("&quot;", "\"");
             // HtmlEncode writes every character from 160 upward as a numeric entity, so this turns

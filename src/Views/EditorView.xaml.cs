@@ -273,8 +273,10 @@ public partial class EditorView : System.Windows.Controls.UserControl
                 // Below 1 MiB the size shows in kB, e.g. 524288 bytes gives "512 kB"; from there
                 // on in MB, e.g. 3145728 gives "3 MB".
                 var size = info.Length < 1_048_576 ? $"{info.Length / 1024.0:0.#} kB" : $"{info.Length / 1048576.0:0.#} MB";
-                // DelayCreation reads only the header for the pixel size, not the full image.
-                var frame = BitmapFrame.Create(new Uri(file), BitmapCreateOptions.DelayCreation, BitmapCacheOption.None);
+                // DelayCreation reads only the header for the pixel size, not the full image; the
+                // stream closes with this block, so the file is not left locked.
+                using var stream = File.OpenRead(file);
+                var frame = BitmapFrame.Create(stream, BitmapCreateOptions.DelayCreation, BitmapCacheOption.None);
                 stack.Children.Add(new TextBlock { Text = $"{frame.PixelWidth} × {frame.PixelHeight} px · {size}", FontSize = 11 });
             }
             catch

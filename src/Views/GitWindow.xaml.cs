@@ -9,6 +9,7 @@ public partial class GitWindow : Window
     private readonly EditorView _editor;
     private readonly string _folder;
     private GitService? _git;
+    private string _root = "";
     private Action? _noRepoAction;
 
     public GitWindow(EditorView editor, string folder)
@@ -63,10 +64,10 @@ public partial class GitWindow : Window
         var (branch, tracking, changes) = await _git.StatusAsync();
         // The top-level folder can be a parent of _folder when the site lives inside a larger
         // repository, so this shows the repository root rather than the opened folder.
-        var root = (await _git.RunAsync("rev-parse", "--show-toplevel")).Output.Trim();
+        _root = (await _git.RunAsync("rev-parse", "--show-toplevel")).Output.Trim();
         // Tracking is added only when it is non-empty, so a branch with no upstream shows only the
         // root and the branch.
-        RepoText.Text = root + "  ·  gren: " + branch + (tracking.Length > 0 ? "  ·  " + tracking : "");
+        RepoText.Text = _root + "  ·  gren: " + branch + (tracking.Length > 0 ? "  ·  " + tracking : "");
 
         ChangesList.ItemsSource = changes;
         ChangesTitle.Text = changes.Count == 0
@@ -169,9 +170,9 @@ public partial class GitWindow : Window
     private void ChangesList_MouseDoubleClick(object sender, MouseButtonEventArgs e)
     {
         if (ChangesList.SelectedItem is not GitChange change || _git == null) return;
-        // Git reports paths with forward slashes relative to the repository, so they are converted
-        // before being joined with _folder.
-        var path = Path.Combine(_folder, change.Path.Replace('/', Path.DirectorySeparatorChar));
+        // Git reports paths with forward slashes relative to the repository root, so they are
+        // converted before being joined with it.
+        var path = Path.GetFullPath(Path.Combine(_root, change.Path.Replace('/', Path.DirectorySeparatorChar)));
         if (File.Exists(path))
             _editor.OpenAt(path, 0, 0);
     }

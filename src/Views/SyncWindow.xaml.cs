@@ -80,9 +80,11 @@ public partial class SyncWindow : Window
         SetBusy(true);
         _cts = new CancellationTokenSource();
         // Cleared before the remote listing so stale items cannot be checked and transferred while
-        // the new comparison runs.
+        // the new comparison runs, nor after it fails.
         UploadList.ItemsSource = null;
         DownloadList.ItemsSource = null;
+        _uploads = [];
+        _downloads = [];
         try
         {
             var progress = new Progress<string>(text => StatusText.Text = text);
@@ -171,12 +173,13 @@ public partial class SyncWindow : Window
                     try
                     {
                         string temp = Path.Combine(Path.GetTempPath(), "WebForge", Guid.NewGuid().ToString("N"));
-                        await _client.DownloadAsync(item.RemotePath, temp);
-                        HistoryService.Record(HistoryService.KeyForFile(item.LocalPath), Path.GetFileName(item.LocalPath),
-                            TextFiles.ReadText(temp).Text, "server-fore-synk");
-                        // Reached only if reading and recording succeed; otherwise the catch
-                        // swallows the error and the temp file stays behind.
-                        File.Delete(temp);
+                        try
+                        {
+                            await _client.DownloadAsync(item.RemotePath, temp);
+                            HistoryService.Record(HistoryService.KeyForFile(item.LocalPath), Path.GetFileName(item.LocalPath),
+                                TextFiles.ReadText(temp).Text, "server-fore-synk");
+                        }
+                        finally { File.Delete(temp); }
                     }
                     catch
                     { // Nothing to back up (a new file, or the server couldn't be read) – still upload.

@@ -54,8 +54,8 @@ public class CodeFormatterTests
     [Fact]
     public void Reindent_CssFileIsOneBlock()
     {
-        Assert.Equal("a {\n  color: red;\n  b: x(\n    1);\n}\n@media x {\n  p { m: 0 }\n}",
-            Format(LanguageKind.Css, "a {", "color: red;", "b: x(", "1);", "}", "@media x {", "p { m: 0 }", "}"));
+        Assert.Equal("a {\n  color: red;\n  b: x(\n    1);\n  c: url(http://x/y.png);\n}\n@media x {\n  p { m: 0 }\n}",
+            Format(LanguageKind.Css, "a {", "color: red;", "b: x(", "1);", "c: url(http://x/y.png);", "}", "@media x {", "p { m: 0 }", "}"));
     }
 
     [Fact]
