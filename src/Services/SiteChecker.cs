@@ -314,12 +314,12 @@ public static class SiteChecker
             var fg = Highlighting.ColorUnderlineRenderer.ColorRegex.Match(cm.Groups[1].Value);
             var bg = Highlighting.ColorUnderlineRenderer.ColorRegex.Match(bm.Groups[1].Value);
             if (!fg.Success || !bg.Success) continue;
-            if (!Highlighting.ColorUnderlineRenderer.TryParse(fg.Value, out var c1) ||
-                !Highlighting.ColorUnderlineRenderer.TryParse(bg.Value, out var c2)) continue;
+            if (!Highlighting.ColorUnderlineRenderer.TryParse(fg.Value, out var foreground) ||
+                !Highlighting.ColorUnderlineRenderer.TryParse(bg.Value, out var background)) continue;
             // Semi-transparent colours are skipped, because their real contrast depends on what
             // lies beneath them.
-            if (c1.A < 255 || c2.A < 255) continue;
-            double ratio = Contrast(c1, c2);
+            if (foreground.A < 255 || background.A < 255) continue;
+            double ratio = Contrast(foreground, background);
             // Below 3:1 the issue is an error; from 3 up to but not including 4.5 it is a warning.
             if (ratio < 4.5)
                 issues.Add(new SiteIssue(ratio < 3 ? IssueSeverity.Fel : IssueSeverity.Varning, "Tillgänglighet", file, rel,

@@ -126,12 +126,12 @@ public partial class EditorView : UserControl
                 string attr = valueMatch.Groups[1].Value;
                 string value = valueMatch.Groups[3].Value;
                 // classlistor: komplettera bara det klassnamn som skrivs nu
-                int lastSpace = attr.Equals("class", StringComparison.OrdinalIgnoreCase)
+                int classStart = attr.Equals("class", StringComparison.OrdinalIgnoreCase)
                     ? value.LastIndexOf(' ') + 1 : 0;
                 // For class lists the replaced span begins after the last space. For example, with
-                // value "btn pr", lastSpace is 4 and the span starts 2 characters before the
+                // value "btn pr", classStart is 4 and the span starts 2 characters before the
                 // caret, covering only "pr".
-                ShowAttributeValueCompletion(tag, attr, Editor.CaretOffset - (value.Length - lastSpace));
+                ShowAttributeValueCompletion(tag, attr, Editor.CaretOffset - (value.Length - classStart));
             }
             return;
         }
@@ -148,11 +148,11 @@ public partial class EditorView : UserControl
             // occurrence, so a name in both lists keeps its tag-specific priority. Attributes
             // already written with '=' are left out.
             var attrs = (WebData.TagAttributes.TryGetValue(tag, out var own) ? own : [])
-                .Select(n => (n, 1.0))
-                .Concat(WebData.GlobalAttributes.Select(n => (n, 0.0)))
-                .Where(x => !used.Contains(x.Item1))
-                .DistinctBy(x => x.Item1);
-            ShowCompletion(attrs.Select(x => AttributeCompletion(tag, x.Item1, x.Item2)), start, c == ' ' ? null : c.ToString());
+                .Select(n => (Name: n, Priority: 1.0))
+                .Concat(WebData.GlobalAttributes.Select(n => (Name: n, Priority: 0.0)))
+                .Where(x => !used.Contains(x.Name))
+                .DistinctBy(x => x.Name);
+            ShowCompletion(attrs.Select(x => AttributeCompletion(tag, x.Name, x.Priority)), start, c == ' ' ? null : c.ToString());
         }
     }
 

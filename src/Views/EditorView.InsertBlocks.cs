@@ -246,10 +246,10 @@ public partial class EditorView
     }
 
     /// <summary>En ruta per del i projektets delar-mapp, plus att göra en ny del av markeringen.</summary>
-    private void AddPartItems(List<InsertItem> l)
+    private void AddPartItems(List<InsertItem> items)
     {
         const string group = "Återanvändbara delar";
-        l.Add(new InsertItem(group, "\uE8F1", "Ny del av markeringen…", "Gör den markerade koden till en del som kan infogas på andra sidor", CreatePartFromSelection));
+        items.Add(new InsertItem(group, "\uE8F1", "Ny del av markeringen…", "Gör den markerade koden till en del som kan infogas på andra sidor", CreatePartFromSelection));
         if (OpenFolderPath is not { } root) return;
         string folder = PartsService.PartsFolder(root);
         if (!Directory.Exists(folder)) return;
@@ -257,7 +257,7 @@ public partial class EditorView
                      .Where(TextFiles.IsTextFile).OrderBy(f => f, StringComparer.OrdinalIgnoreCase).Take(60))
         {
             string name = Path.GetRelativePath(folder, file).Replace('\\', '/');
-            l.Add(new InsertItem(group, "\uE8A5", name, "Infogar delen – sidan uppdateras när du sparar delen", () =>
+            items.Add(new InsertItem(group, "\uE8A5", name, "Infogar delen – sidan uppdateras när du sparar delen", () =>
             {
                 // The same loading as when parts are updated on the pages.
                 if (PartsService.LoadPart(root, name, new()) is { } text)
@@ -268,45 +268,45 @@ public partial class EditorView
         }
     }
 
-    private void AddPhpItems(List<InsertItem> l)
+    private void AddPhpItems(List<InsertItem> items)
     {
-        l.Add(new InsertItem("PHP", "\uE943", "PHP-block", "<?php … ?>", () => InsertSnippet("<?php\n    §\n?>", true)));
-        l.Add(new InsertItem("PHP", "\uE8D2", "Skriv ut", "Skriv ut ett värde säkert i HTML", () => InsertSnippet("<?= htmlspecialchars({sel:$text}§) ?>", false)));
-        l.Add(new InsertItem("PHP", "\uE8A5", "Inkludera fil", "Hämta in en annan fil, t.ex. en gemensam meny", () => InsertSnippet("<?php include __DIR__ . '/§meny.php'; ?>", false)));
-        l.Add(new InsertItem("PHP", "\uE8FD", "Villkor", "if … endif runt HTML", () => InsertSnippet("<?php if (§$villkor): ?>\n    {sel:}\n<?php endif; ?>", true)));
-        l.Add(new InsertItem("PHP", "\uE8FD", "Loop", "foreach över en lista", () => InsertSnippet("<?php foreach (§$lista as $sak): ?>\n    <li><?= htmlspecialchars($sak) ?></li>\n<?php endforeach; ?>", true)));
-        l.Add(new InsertItem("PHP", "\uE715", "Formulärdata", "Läs ett fält som skickats med POST", () => InsertSnippet("$namn = trim($_POST['§namn'] ?? '');", true)));
-        l.Add(new InsertItem("PHP", "\uE787", "Dagens datum", "Skriver ut datumet", () => InsertSnippet("<?= date('Y-m-d') ?>§", false)));
+        items.Add(new InsertItem("PHP", "\uE943", "PHP-block", "<?php … ?>", () => InsertSnippet("<?php\n    §\n?>", true)));
+        items.Add(new InsertItem("PHP", "\uE8D2", "Skriv ut", "Skriv ut ett värde säkert i HTML", () => InsertSnippet("<?= htmlspecialchars({sel:$text}§) ?>", false)));
+        items.Add(new InsertItem("PHP", "\uE8A5", "Inkludera fil", "Hämta in en annan fil, t.ex. en gemensam meny", () => InsertSnippet("<?php include __DIR__ . '/§meny.php'; ?>", false)));
+        items.Add(new InsertItem("PHP", "\uE8FD", "Villkor", "if … endif runt HTML", () => InsertSnippet("<?php if (§$villkor): ?>\n    {sel:}\n<?php endif; ?>", true)));
+        items.Add(new InsertItem("PHP", "\uE8FD", "Loop", "foreach över en lista", () => InsertSnippet("<?php foreach (§$lista as $sak): ?>\n    <li><?= htmlspecialchars($sak) ?></li>\n<?php endforeach; ?>", true)));
+        items.Add(new InsertItem("PHP", "\uE715", "Formulärdata", "Läs ett fält som skickats med POST", () => InsertSnippet("$namn = trim($_POST['§namn'] ?? '');", true)));
+        items.Add(new InsertItem("PHP", "\uE787", "Dagens datum", "Skriver ut datumet", () => InsertSnippet("<?= date('Y-m-d') ?>§", false)));
     }
 
-    private void AddCssItems(List<InsertItem> l)
+    private void AddCssItems(List<InsertItem> items)
     {
-        l.Add(new InsertItem("CSS", "\uE943", "Regel", "Selektor med egenskaper", () => InsertSnippet("{sel:.klass} {\n    §\n}", true)));
-        l.Add(new InsertItem("CSS", "\uE8A9", "Flexbox-rad", "Lägger elementen på rad", () => InsertSnippet(".rad {\n    display: flex;\n    gap: 16px;\n    align-items: center;§\n}", true)));
-        l.Add(new InsertItem("CSS", "\uE80A", "Rutnät", "Responsivt rutnät (grid)", () => InsertSnippet(".rutnat {\n    display: grid;\n    grid-template-columns: repeat(auto-fit, minmax(240px, 1fr));\n    gap: 18px;§\n}", true)));
-        l.Add(new InsertItem("CSS", "\uE8EA", "Mobil", "Regler för smala skärmar (media query)", () => InsertSnippet("@media (max-width: 768px) {\n    §\n}", true)));
-        l.Add(new InsertItem("CSS", "\uE790", "Färgvariabler", "Färger som används på flera ställen", () => InsertSnippet(":root {\n    --accent: #5b8cff;§\n    --text: #1d2433;\n    --bakgrund: #f4f6fb;\n}", true)));
-        l.Add(new InsertItem("CSS", "\uE8D2", "Typsnitt", "Läsbar grundtext för hela sidan", () => InsertSnippet("body {\n    font-family: system-ui, -apple-system, \"Segoe UI\", Roboto, sans-serif;\n    line-height: 1.6;§\n}", true)));
-        l.Add(new InsertItem("CSS", "\uE7C9", "Hover-effekt", "Mjuk övergång när musen är över", () => InsertSnippet("{sel:.knapp} {\n    transition: transform .15s;\n}\n{sel:.knapp}:hover {\n    transform: translateY(-2px);§\n}", true)));
+        items.Add(new InsertItem("CSS", "\uE943", "Regel", "Selektor med egenskaper", () => InsertSnippet("{sel:.klass} {\n    §\n}", true)));
+        items.Add(new InsertItem("CSS", "\uE8A9", "Flexbox-rad", "Lägger elementen på rad", () => InsertSnippet(".rad {\n    display: flex;\n    gap: 16px;\n    align-items: center;§\n}", true)));
+        items.Add(new InsertItem("CSS", "\uE80A", "Rutnät", "Responsivt rutnät (grid)", () => InsertSnippet(".rutnat {\n    display: grid;\n    grid-template-columns: repeat(auto-fit, minmax(240px, 1fr));\n    gap: 18px;§\n}", true)));
+        items.Add(new InsertItem("CSS", "\uE8EA", "Mobil", "Regler för smala skärmar (media query)", () => InsertSnippet("@media (max-width: 768px) {\n    §\n}", true)));
+        items.Add(new InsertItem("CSS", "\uE790", "Färgvariabler", "Färger som används på flera ställen", () => InsertSnippet(":root {\n    --accent: #5b8cff;§\n    --text: #1d2433;\n    --bakgrund: #f4f6fb;\n}", true)));
+        items.Add(new InsertItem("CSS", "\uE8D2", "Typsnitt", "Läsbar grundtext för hela sidan", () => InsertSnippet("body {\n    font-family: system-ui, -apple-system, \"Segoe UI\", Roboto, sans-serif;\n    line-height: 1.6;§\n}", true)));
+        items.Add(new InsertItem("CSS", "\uE7C9", "Hover-effekt", "Mjuk övergång när musen är över", () => InsertSnippet("{sel:.knapp} {\n    transition: transform .15s;\n}\n{sel:.knapp}:hover {\n    transform: translateY(-2px);§\n}", true)));
     }
 
-    private void AddJsItems(List<InsertItem> l)
+    private void AddJsItems(List<InsertItem> items)
     {
-        l.Add(new InsertItem("JavaScript", "\uE943", "Funktion", "function", () => InsertSnippet("function §namn() {\n    {sel:}\n}", true)));
-        l.Add(new InsertItem("JavaScript", "\uE7C9", "Klick", "Gör något när en knapp klickas", () => InsertSnippet("document.querySelector('§.knapp').addEventListener('click', () => {\n    \n});", true)));
-        l.Add(new InsertItem("JavaScript", "\uE8A5", "När sidan laddats", "Kör koden när HTML är inläst", () => InsertSnippet("document.addEventListener('DOMContentLoaded', () => {\n    §{sel:}\n});", true)));
-        l.Add(new InsertItem("JavaScript", "\uE8FD", "Loop", "for … of över en lista", () => InsertSnippet("for (const sak of §lista) {\n    console.log(sak);\n}", true)));
-        l.Add(new InsertItem("JavaScript", "\uE896", "Hämta data", "fetch med JSON", () => InsertSnippet("const svar = await fetch('§data.json');\nconst data = await svar.json();", true)));
-        l.Add(new InsertItem("JavaScript", "\uE756", "console.log", "Skriv ut i konsolen", () => InsertSnippet("console.log({sel:}§);", false)));
+        items.Add(new InsertItem("JavaScript", "\uE943", "Funktion", "function", () => InsertSnippet("function §namn() {\n    {sel:}\n}", true)));
+        items.Add(new InsertItem("JavaScript", "\uE7C9", "Klick", "Gör något när en knapp klickas", () => InsertSnippet("document.querySelector('§.knapp').addEventListener('click', () => {\n    \n});", true)));
+        items.Add(new InsertItem("JavaScript", "\uE8A5", "När sidan laddats", "Kör koden när HTML är inläst", () => InsertSnippet("document.addEventListener('DOMContentLoaded', () => {\n    §{sel:}\n});", true)));
+        items.Add(new InsertItem("JavaScript", "\uE8FD", "Loop", "for … of över en lista", () => InsertSnippet("for (const sak of §lista) {\n    console.log(sak);\n}", true)));
+        items.Add(new InsertItem("JavaScript", "\uE896", "Hämta data", "fetch med JSON", () => InsertSnippet("const svar = await fetch('§data.json');\nconst data = await svar.json();", true)));
+        items.Add(new InsertItem("JavaScript", "\uE756", "console.log", "Skriv ut i konsolen", () => InsertSnippet("console.log({sel:}§);", false)));
     }
 
-    private void AddJavaItems(List<InsertItem> l)
+    private void AddJavaItems(List<InsertItem> items)
     {
-        l.Add(new InsertItem("Java", "\uE943", "Program", "Klass med main", () => InsertSnippet("public class Main {\n    public static void main(String[] args) {\n        §\n    }\n}", true)));
-        l.Add(new InsertItem("Java", "\uE756", "Skriv ut", "System.out.println", () => InsertSnippet("System.out.println({sel:}§);", false)));
-        l.Add(new InsertItem("Java", "\uE8A5", "Metod", "static-metod", () => InsertSnippet("static void §metod() {\n    {sel:}\n}", true)));
-        l.Add(new InsertItem("Java", "\uE8FD", "for-loop", "Räknande loop", () => InsertSnippet("for (int i = 0; i < §10; i++) {\n    \n}", true)));
-        l.Add(new InsertItem("Java", "\uE8FD", "if-sats", "Villkor", () => InsertSnippet("if (§villkor) {\n    {sel:}\n}", true)));
+        items.Add(new InsertItem("Java", "\uE943", "Program", "Klass med main", () => InsertSnippet("public class Main {\n    public static void main(String[] args) {\n        §\n    }\n}", true)));
+        items.Add(new InsertItem("Java", "\uE756", "Skriv ut", "System.out.println", () => InsertSnippet("System.out.println({sel:}§);", false)));
+        items.Add(new InsertItem("Java", "\uE8A5", "Metod", "static-metod", () => InsertSnippet("static void §metod() {\n    {sel:}\n}", true)));
+        items.Add(new InsertItem("Java", "\uE8FD", "for-loop", "Räknande loop", () => InsertSnippet("for (int i = 0; i < §10; i++) {\n    \n}", true)));
+        items.Add(new InsertItem("Java", "\uE8FD", "if-sats", "Villkor", () => InsertSnippet("if (§villkor) {\n    {sel:}\n}", true)));
     }
 
     #endregion

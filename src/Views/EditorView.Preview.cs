@@ -39,8 +39,8 @@ public partial class EditorView : UserControl
         if (e.Key == Key.Tab && (_active.Language is LanguageKind.Html or LanguageKind.Php)
             && Editor.SelectionLength == 0)
         {
-            var line0 = doc.GetLineByOffset(caret);
-            string before = doc.GetText(line0.Offset, caret - line0.Offset);
+            var caretLine = doc.GetLineByOffset(caret);
+            string before = doc.GetText(caretLine.Offset, caret - caretLine.Offset);
             // "!" + Tab utökar till standard-HTML5.
             if (before.Trim() == "!")
             {
@@ -59,7 +59,7 @@ public partial class EditorView : UserControl
                 // The replace covers everything from the start of the line up to the caret,
                 // including any indentation around the "!", so the template always starts in
                 // column 0.
-                doc.Replace(line0.Offset, caret - line0.Offset, html);
+                doc.Replace(caretLine.Offset, caret - caretLine.Offset, html);
                 // markören på den tomma raden inne i <body>
                 int body = html.IndexOf("<body>", StringComparison.Ordinal);
                 if (body >= 0)
@@ -70,7 +70,7 @@ public partial class EditorView : UserControl
                     // and the caret goes to the start of that line instead.
                     int nl = html.IndexOf('\n', body) + 1;
                     int end = html.IndexOf('\r', nl);
-                    Editor.CaretOffset = line0.Offset + (end > nl ? end : nl);
+                    Editor.CaretOffset = caretLine.Offset + (end > nl ? end : nl);
                 }
                 e.Handled = true;
                 return;
@@ -90,13 +90,13 @@ public partial class EditorView : UserControl
         // offsets for GetCharAt.
         if (caret <= 0 || caret >= doc.TextLength) return;
 
-        char before1 = doc.GetCharAt(caret - 1);
-        char after1 = doc.GetCharAt(caret);
-        bool betweenBraces = before1 == '{' && after1 == '}';
+        char charBefore = doc.GetCharAt(caret - 1);
+        char charAfter = doc.GetCharAt(caret);
+        bool betweenBraces = charBefore == '{' && charAfter == '}';
         // A trailing "</" is required, so the caret only counts as between tags when it sits
         // between an opening tag and a closing tag. Two adjacent opening tags ("><div") are not
         // split.
-        bool betweenTags = before1 == '>' && after1 == '<'
+        bool betweenTags = charBefore == '>' && charAfter == '<'
                            && caret + 1 < doc.TextLength && doc.GetCharAt(caret + 1) == '/';
         if (!betweenBraces && !betweenTags) return;
 
@@ -143,14 +143,14 @@ public partial class EditorView : UserControl
         {
             case LanguageKind.Html:
                 {
-                    var (root, dir) = GetBase(doc);
-                    await pane.NavigateHtmlAsync(PrepareHtmlForPreview(doc), root, dir, "html:" + doc.Id);
+                    var (root, baseUrl) = GetBase(doc);
+                    await pane.NavigateHtmlAsync(PrepareHtmlForPreview(doc), root, baseUrl, "html:" + doc.Id);
                     break;
                 }
             case LanguageKind.Css:
                 {
-                    var (root, dir) = GetBase(doc);
-                    await pane.NavigateHtmlAsync(PreviewPages.CssDemo(doc.Document.Text), root, dir, "css:" + doc.Id);
+                    var (root, baseUrl) = GetBase(doc);
+                    await pane.NavigateHtmlAsync(PreviewPages.CssDemo(doc.Document.Text), root, baseUrl, "css:" + doc.Id);
                     break;
                 }
             case LanguageKind.Php when doc.IsRemote:
@@ -660,11 +660,11 @@ public partial class EditorView : UserControl
                                                         StringComparison.OrdinalIgnoreCase))
             return;
 
-        int length32 = Editor.Document.TextLength;
-        offset = Math.Clamp(offset, 0, length32);
+        int textLength = Editor.Document.TextLength;
+        offset = Math.Clamp(offset, 0, textLength);
         // For example, with text length 100 and offset 120, offset becomes 100 and length becomes
         // 0.
-        length = Math.Clamp(length, 0, length32 - offset);
+        length = Math.Clamp(length, 0, textLength - offset);
 
         // Loaded priority lets the newly opened document finish layout before selecting and
         // scrolling.

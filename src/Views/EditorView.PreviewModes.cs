@@ -59,11 +59,11 @@ namespace WebForge.Views
             InitRemote();
             ApplySettings();
             SettingsService.Changed += ApplySettings;
-            var s0 = SettingsService.Current;
-            ExplorerToggle.IsChecked = s0.ShowExplorer;
-            PreviewToggle.IsChecked = s0.ShowPreview;
+            var settings = SettingsService.Current;
+            ExplorerToggle.IsChecked = settings.ShowExplorer;
+            PreviewToggle.IsChecked = settings.ShowPreview;
             ApplyPanelVisibility();
-            switch (s0.Device)
+            switch (settings.Device)
             {
                 case "Tablet": DeviceTablet.IsChecked = true; break;
                 case "Mobile": DeviceMobile.IsChecked = true; break;

@@ -267,13 +267,13 @@ public partial class EditorView : UserControl
                 // "changed on the server". Identical content with a new time still triggers the
                 // question.
                 if (doc.RemoteStamp is var stamp && stamp != null
-                    && (stamp.Value.Item1 != before.Size || stamp.Value.Item2 != before.Modified))
+                    && (stamp.Value.Size != before.Size || stamp.Value.Modified != before.Modified))
                 {
-                    var ok = MessageBox.Show(Window.GetWindow(this),
+                    var answer = MessageBox.Show(Window.GetWindow(this),
                         $"Filen {remote.RemotePath} har ändrats på servern sedan du öppnade den – kanske av någon annan eller " +
                         "ett annat program.\n\nVill du skriva över den med din version?\n\nServerns version sparas i historiken först, så inget går förlorat.",
                         "Filen har ändrats på servern", MessageBoxButton.YesNo, MessageBoxImage.Warning);
-                    if (ok != MessageBoxResult.Yes)
+                    if (answer != MessageBoxResult.Yes)
                     {
                         StatusMessage?.Invoke("Uppladdningen avbröts – öppna Historik för att jämföra versionerna.");
                         // The server copy is recorded even when the upload is cancelled, so that
@@ -326,7 +326,7 @@ public partial class EditorView : UserControl
             try
             {
                 await client.DownloadAsync(remote.RemotePath, temp);
-                var text = TextFiles.ReadText(temp).Item1;
+                var text = TextFiles.ReadText(temp).Text;
                 HistoryService.Record(HistoryService.KeyForRemote(remote.SiteId, remote.RemotePath), doc.Title, text, "server-fore-uppladdning");
             }
             finally { File.Delete(temp); }

@@ -168,9 +168,9 @@ public partial class EditorView : System.Windows.Controls.UserControl
         var column = position.Value.Column - 1;
         // Group 1 holds src, href or poster values in quotes; group 2 holds the contents of url(),
         // with or without quotes.
-        var attribute = System.Text.RegularExpressions.Regex.Matches(
+        var matches = System.Text.RegularExpressions.Regex.Matches(
             text, "(?:src|href|poster)\\s*=\\s*[\"']([^\"']+)[\"']|url\\(\\s*[\"']?([^\"')]+)[\"']?\\s*\\)");
-        foreach (System.Text.RegularExpressions.Match match in attribute)
+        foreach (System.Text.RegularExpressions.Match match in matches)
         {
             if (column < match.Index || column > match.Index + match.Length)
             {
@@ -502,49 +502,49 @@ public partial class EditorView : System.Windows.Controls.UserControl
         return items;
     }
 
-    private void AddHtmlItems(List<InsertItem> l)
+    private void AddHtmlItems(List<InsertItem> items)
     {
         // Text
-        l.Add(new InsertItem("Text", "\uE8D2", "Rubrik 1", "<h1> – sidans huvudrubrik", () => InsertSnippet("<h1>{sel:Rubrik}§</h1>", true)));
-        l.Add(new InsertItem("Text", "\uE8D2", "Rubrik 2", "<h2> – underrubrik", () => InsertSnippet("<h2>{sel:Underrubrik}§</h2>", true)));
-        l.Add(new InsertItem("Text", "\uE8D2", "Rubrik 3", "<h3>", () => InsertSnippet("<h3>{sel:Rubrik}§</h3>", true)));
-        l.Add(new InsertItem("Text", "\uE8A5", "Stycke", "<p> – textstycke", () => InsertSnippet("<p>{sel:Text}§</p>", true)));
-        l.Add(new InsertItem("Text", "\uE8DD", "Fet", "<strong>", () => InsertSnippet("<strong>{sel:fet text}§</strong>", true)));
-        l.Add(new InsertItem("Text", "\uE8DB", "Kursiv", "<em>", () => InsertSnippet("<em>{sel:kursiv text}§</em>", true)));
-        l.Add(new InsertItem("Text", "\uE71B", "Länk…", "Länk till en annan sida eller webbplats", InsertLink));
-        l.Add(new InsertItem("Text", "\uE8BD", "Citat", "<blockquote>", () => InsertSnippet("<blockquote>\n    <p>{sel:Citat}§</p>\n    <cite>Källa</cite>\n</blockquote>", true)));
-        l.Add(new InsertItem("Text", "\uE943", "Kodblock", "<pre><code>", () => InsertSnippet("<pre><code>{sel:kod}§</code></pre>", true)));
+        items.Add(new InsertItem("Text", "\uE8D2", "Rubrik 1", "<h1> – sidans huvudrubrik", () => InsertSnippet("<h1>{sel:Rubrik}§</h1>", true)));
+        items.Add(new InsertItem("Text", "\uE8D2", "Rubrik 2", "<h2> – underrubrik", () => InsertSnippet("<h2>{sel:Underrubrik}§</h2>", true)));
+        items.Add(new InsertItem("Text", "\uE8D2", "Rubrik 3", "<h3>", () => InsertSnippet("<h3>{sel:Rubrik}§</h3>", true)));
+        items.Add(new InsertItem("Text", "\uE8A5", "Stycke", "<p> – textstycke", () => InsertSnippet("<p>{sel:Text}§</p>", true)));
+        items.Add(new InsertItem("Text", "\uE8DD", "Fet", "<strong>", () => InsertSnippet("<strong>{sel:fet text}§</strong>", true)));
+        items.Add(new InsertItem("Text", "\uE8DB", "Kursiv", "<em>", () => InsertSnippet("<em>{sel:kursiv text}§</em>", true)));
+        items.Add(new InsertItem("Text", "\uE71B", "Länk…", "Länk till en annan sida eller webbplats", InsertLink));
+        items.Add(new InsertItem("Text", "\uE8BD", "Citat", "<blockquote>", () => InsertSnippet("<blockquote>\n    <p>{sel:Citat}§</p>\n    <cite>Källa</cite>\n</blockquote>", true)));
+        items.Add(new InsertItem("Text", "\uE943", "Kodblock", "<pre><code>", () => InsertSnippet("<pre><code>{sel:kod}§</code></pre>", true)));
         // Lists and tables
-        l.Add(new InsertItem("Listor och tabeller", "\uE8FD", "Punktlista", "<ul> med tre punkter", () => InsertSnippet("<ul>\n    <li>§Första</li>\n    <li>Andra</li>\n    <li>Tredje</li>\n</ul>", true)));
-        l.Add(new InsertItem("Listor och tabeller", "\uE8FD", "Numrerad lista", "<ol> med tre punkter", () => InsertSnippet("<ol>\n    <li>§Första</li>\n    <li>Andra</li>\n    <li>Tredje</li>\n</ol>", true)));
-        l.Add(new InsertItem("Listor och tabeller", "\uE80A", "Tabell…", "Välj antal rader och kolumner", InsertTable));
+        items.Add(new InsertItem("Listor och tabeller", "\uE8FD", "Punktlista", "<ul> med tre punkter", () => InsertSnippet("<ul>\n    <li>§Första</li>\n    <li>Andra</li>\n    <li>Tredje</li>\n</ul>", true)));
+        items.Add(new InsertItem("Listor och tabeller", "\uE8FD", "Numrerad lista", "<ol> med tre punkter", () => InsertSnippet("<ol>\n    <li>§Första</li>\n    <li>Andra</li>\n    <li>Tredje</li>\n</ol>", true)));
+        items.Add(new InsertItem("Listor och tabeller", "\uE80A", "Tabell…", "Välj antal rader och kolumner", InsertTable));
         // Media and embeds
-        l.Add(new InsertItem("Bilder och media", "\uE8B9", "Bild…", "Välj en bild – kopieras till mappen bilder om den ligger utanför projektet", () => InsertImages(false)));
-        l.Add(new InsertItem("Bilder och media", "\uE8B9", "Bildgalleri…", "Välj flera bilder – visas i ett rutnät", () => InsertImages(true)));
-        l.Add(new InsertItem("Bilder och media", "\uE714", "Video…", "Välj en videofil (mp4, webm)", InsertVideo));
-        l.Add(new InsertItem("Bilder och media", "\uE774", "YouTube…", "Bädda in en YouTube-video", InsertYouTube));
-        l.Add(new InsertItem("Bilder och media", "\uE707", "Karta", "Inbäddad karta (OpenStreetMap)", () => InsertSnippet("<iframe title=\"Karta\" src=\"https://www.openstreetmap.org/export/embed.html?bbox=11.90%2C57.68%2C12.02%2C57.73&amp;layer=mapnik\"\r\n        style=\"width: 100%; height: 360px; border: 0; border-radius: 12px;\" loading=\"lazy\"></iframe>§", true)));
+        items.Add(new InsertItem("Bilder och media", "\uE8B9", "Bild…", "Välj en bild – kopieras till mappen bilder om den ligger utanför projektet", () => InsertImages(false)));
+        items.Add(new InsertItem("Bilder och media", "\uE8B9", "Bildgalleri…", "Välj flera bilder – visas i ett rutnät", () => InsertImages(true)));
+        items.Add(new InsertItem("Bilder och media", "\uE714", "Video…", "Välj en videofil (mp4, webm)", InsertVideo));
+        items.Add(new InsertItem("Bilder och media", "\uE774", "YouTube…", "Bädda in en YouTube-video", InsertYouTube));
+        items.Add(new InsertItem("Bilder och media", "\uE707", "Karta", "Inbäddad karta (OpenStreetMap)", () => InsertSnippet("<iframe title=\"Karta\" src=\"https://www.openstreetmap.org/export/embed.html?bbox=11.90%2C57.68%2C12.02%2C57.73&amp;layer=mapnik\"\r\n        style=\"width: 100%; height: 360px; border: 0; border-radius: 12px;\" loading=\"lazy\"></iframe>§", true)));
         // Site parts
-        l.Add(new InsertItem("Sidans delar", "\uE700", "Meny", "Sidhuvud med logotyp och navigering", () => InsertSnippet(
+        items.Add(new InsertItem("Sidans delar", "\uE700", "Meny", "Sidhuvud med logotyp och navigering", () => InsertSnippet(
             "<header class=\"sidhuvud\">\r\n    <a class=\"logga\" href=\"index.html\">§Min sida</a>\r\n    <nav>\r\n        <a href=\"index.html\">Hem</a>\r\n        <a href=\"om.html\">Om</a>\r\n        <a href=\"kontakt.html\">Kontakt</a>\r\n    </nav>\r\n</header>\r\n<style>\r\n    .sidhuvud { display: flex; justify-content: space-between; align-items: center; padding: 16px 24px; background: #1d2433; }\r\n    .sidhuvud a { color: #fff; text-decoration: none; }\r\n    .sidhuvud .logga { font-weight: 700; font-size: 1.2rem; }\r\n    .sidhuvud nav { display: flex; gap: 20px; }\r\n    .sidhuvud nav a:hover { opacity: .75; }\r\n</style>", true)));
-        l.Add(new InsertItem("Sidans delar", "\uE8A1", "Hero", "Stort startblock med rubrik och knapp", () => InsertSnippet(
+        items.Add(new InsertItem("Sidans delar", "\uE8A1", "Hero", "Stort startblock med rubrik och knapp", () => InsertSnippet(
             "<section class=\"hero\">\r\n    <h1>§Välkommen!</h1>\r\n    <p>En kort och lockande beskrivning av vad sidan handlar om.</p>\r\n    <a class=\"hero-knapp\" href=\"#\">Kom igång</a>\r\n</section>\r\n<style>\r\n    .hero { padding: 96px 24px; text-align: center; color: #fff; background: linear-gradient(135deg, #5b8cff, #a06bff); }\r\n    .hero h1 { font-size: clamp(2rem, 5vw, 3.2rem); margin: 0 0 12px; }\r\n    .hero p { font-size: 1.15rem; opacity: .9; margin: 0 0 28px; }\r\n    .hero-knapp { display: inline-block; padding: 12px 26px; border-radius: 999px; background: #fff; color: #5b5bd6; font-weight: 600; text-decoration: none; }\r\n</style>", true)));
-        l.Add(new InsertItem("Sidans delar", "\uE80A", "Kort (3 st)", "Tre kort i ett responsivt rutnät", () => InsertSnippet(
+        items.Add(new InsertItem("Sidans delar", "\uE80A", "Kort (3 st)", "Tre kort i ett responsivt rutnät", () => InsertSnippet(
             "<div class=\"kort-rutnat\">\r\n    <article class=\"kort\">\r\n        <h3>§Första</h3>\r\n        <p>Beskrivning av det första kortet.</p>\r\n    </article>\r\n    <article class=\"kort\">\r\n        <h3>Andra</h3>\r\n        <p>Beskrivning av det andra kortet.</p>\r\n    </article>\r\n    <article class=\"kort\">\r\n        <h3>Tredje</h3>\r\n        <p>Beskrivning av det tredje kortet.</p>\r\n    </article>\r\n</div>\r\n<style>\r\n    .kort-rutnat { display: grid; grid-template-columns: repeat(auto-fit, minmax(240px, 1fr)); gap: 18px; }\r\n    .kort { background: #fff; border-radius: 14px; padding: 22px; box-shadow: 0 10px 30px rgba(20, 30, 60, .08); }\r\n    .kort h3 { margin-top: 0; }\r\n</style>", true)));
-        l.Add(new InsertItem("Sidans delar", "\uE89A", "Två kolumner", "Text och bild sida vid sida", () => InsertSnippet(
+        items.Add(new InsertItem("Sidans delar", "\uE89A", "Två kolumner", "Text och bild sida vid sida", () => InsertSnippet(
             "<section class=\"tva-kolumner\">\r\n    <div>\r\n        <h2>§Rubrik</h2>\r\n        <p>Text till vänster. På mobil hamnar bilden under texten.</p>\r\n    </div>\r\n    <img src=\"https://picsum.photos/600/400\" alt=\"Exempelbild\">\r\n</section>\r\n<style>\r\n    .tva-kolumner { display: grid; grid-template-columns: 1fr 1fr; gap: 32px; align-items: center; }\r\n    .tva-kolumner img { width: 100%; border-radius: 14px; }\r\n    @media (max-width: 768px) { .tva-kolumner { grid-template-columns: 1fr; } }\r\n</style>", true)));
-        l.Add(new InsertItem("Sidans delar", "\uE8A5", "Sektion", "<section> med rubrik", () => InsertSnippet("<section>\n    <h2>§Rubrik</h2>\n    <p>Text</p>\n</section>", true)));
-        l.Add(new InsertItem("Sidans delar", "\uE7C9", "Knapp", "Länk som ser ut som en knapp", () => InsertSnippet(
+        items.Add(new InsertItem("Sidans delar", "\uE8A5", "Sektion", "<section> med rubrik", () => InsertSnippet("<section>\n    <h2>§Rubrik</h2>\n    <p>Text</p>\n</section>", true)));
+        items.Add(new InsertItem("Sidans delar", "\uE7C9", "Knapp", "Länk som ser ut som en knapp", () => InsertSnippet(
             "<a class=\"knapp\" href=\"#\">§Klicka här</a>\r\n<style>\r\n    .knapp { display: inline-block; padding: 10px 20px; border-radius: 10px; background: #5b8cff; color: #fff; font-weight: 600; text-decoration: none; transition: transform .15s, box-shadow .15s; }\r\n    .knapp:hover { transform: translateY(-2px); box-shadow: 0 8px 20px rgba(91, 140, 255, .35); }\r\n</style>", true)));
-        l.Add(new InsertItem("Sidans delar", "\uE738", "Avdelare", "<hr> – vågrät linje", () => InsertSnippet("<hr>\n§", true)));
-        l.Add(new InsertItem("Sidans delar", "\uE8A5", "Sidfot", "<footer> med kontaktuppgifter", () => InsertSnippet(
+        items.Add(new InsertItem("Sidans delar", "\uE738", "Avdelare", "<hr> – vågrät linje", () => InsertSnippet("<hr>\n§", true)));
+        items.Add(new InsertItem("Sidans delar", "\uE8A5", "Sidfot", "<footer> med kontaktuppgifter", () => InsertSnippet(
             "<footer class=\"sidfot\">\r\n    <p>© 2026 §Mitt namn · <a href=\"mailto:namn@exempel.se\">namn@exempel.se</a></p>\r\n</footer>\r\n<style>\r\n    .sidfot { padding: 28px 24px; text-align: center; background: #1d2433; color: #c9d1e0; }\r\n    .sidfot a { color: #fff; }\r\n</style>", true)));
         // Forms
-        l.Add(new InsertItem("Formulär", "\uE715", "Kontaktformulär", "Namn, e-post, meddelande och skicka-knapp", () => InsertSnippet(
+        items.Add(new InsertItem("Formulär", "\uE715", "Kontaktformulär", "Namn, e-post, meddelande och skicka-knapp", () => InsertSnippet(
             "<form class=\"kontakt\" action=\"kontakt.php\" method=\"post\">\r\n    <label>Namn\r\n        <input type=\"text\" name=\"namn\" required>\r\n    </label>\r\n    <label>E-post\r\n        <input type=\"email\" name=\"epost\" required>\r\n    </label>\r\n    <label>Meddelande\r\n        <textarea name=\"meddelande\" rows=\"5\" required></textarea>\r\n    </label>\r\n    <button type=\"submit\">§Skicka</button>\r\n</form>\r\n<style>\r\n    .kontakt { display: grid; gap: 14px; max-width: 480px; }\r\n    .kontakt label { display: grid; gap: 6px; font-weight: 600; }\r\n    .kontakt input, .kontakt textarea { font: inherit; padding: 10px 12px; border: 1px solid #ccd3e0; border-radius: 8px; }\r\n    .kontakt button { justify-self: start; padding: 10px 22px; border: 0; border-radius: 8px; background: #5b8cff; color: #fff; font-weight: 600; cursor: pointer; }\r\n</style>", true)));
-        l.Add(new InsertItem("Formulär", "\uE8AC", "Textfält", "Etikett och textfält", () => InsertSnippet("<label>\n    §Namn\n    <input type=\"text\" name=\"namn\" placeholder=\"Skriv här\">\n</label>", true)));
-        l.Add(new InsertItem("Formulär", "\uE73E", "Kryssruta", "Kryssruta med etikett", () => InsertSnippet("<label>\n    <input type=\"checkbox\" name=\"val\"> §Jag godkänner\n</label>", true)));
-        l.Add(new InsertItem("Formulär", "\uE70D", "Rullista", "<select> med alternativ", () => InsertSnippet("<select name=\"val\">\n    <option>§Alternativ 1</option>\n    <option>Alternativ 2</option>\n</select>", true)));
+        items.Add(new InsertItem("Formulär", "\uE8AC", "Textfält", "Etikett och textfält", () => InsertSnippet("<label>\n    §Namn\n    <input type=\"text\" name=\"namn\" placeholder=\"Skriv här\">\n</label>", true)));
+        items.Add(new InsertItem("Formulär", "\uE73E", "Kryssruta", "Kryssruta med etikett", () => InsertSnippet("<label>\n    <input type=\"checkbox\" name=\"val\"> §Jag godkänner\n</label>", true)));
+        items.Add(new InsertItem("Formulär", "\uE70D", "Rullista", "<select> med alternativ", () => InsertSnippet("<select name=\"val\">\n    <option>§Alternativ 1</option>\n    <option>Alternativ 2</option>\n</select>", true)));
     }
 
     #endregion

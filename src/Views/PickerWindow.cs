@@ -179,8 +179,8 @@ public sealed class PickerWindow : Window
 
     static DataTemplate BuildTemplate()
     {
-        var grid = new FrameworkElementFactory(typeof(DockPanel));
-        grid.SetValue(MarginProperty, new Thickness(2, 3, 2, 3));
+        var row = new FrameworkElementFactory(typeof(DockPanel));
+        row.SetValue(MarginProperty, new Thickness(2, 3, 2, 3));
 
         var icon = new FrameworkElementFactory(typeof(TextBlock));
         icon.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding(nameof(PickerItem.Glyph)));
@@ -190,7 +190,7 @@ public sealed class PickerWindow : Window
         icon.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
         icon.SetValue(TextBlock.ForegroundProperty, Application.Current.FindResource("AccentBrush"));
         icon.SetValue(DockPanel.DockProperty, Dock.Left);
-        grid.AppendChild(icon);
+        row.AppendChild(icon);
 
         var detail = new FrameworkElementFactory(typeof(TextBlock));
         detail.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding(nameof(PickerItem.Detail)));
@@ -203,14 +203,14 @@ public sealed class PickerWindow : Window
         // width and is the one that trims first.
         detail.SetValue(DockPanel.DockProperty, Dock.Right);
         detail.SetValue(MaxWidthProperty, 300.0);
-        grid.AppendChild(detail);
+        row.AppendChild(detail);
 
         var title = new FrameworkElementFactory(typeof(TextBlock));
         title.SetBinding(TextBlock.TextProperty, new System.Windows.Data.Binding(nameof(PickerItem.Title)));
         title.SetValue(VerticalAlignmentProperty, VerticalAlignment.Center);
         title.SetValue(TextBlock.TextTrimmingProperty, TextTrimming.CharacterEllipsis);
-        grid.AppendChild(title);
+        row.AppendChild(title);
 
-        return new DataTemplate(typeof(PickerItem)) { VisualTree = grid };
+        return new DataTemplate(typeof(PickerItem)) { VisualTree = row };
     }
 }
