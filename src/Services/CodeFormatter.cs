@@ -163,7 +163,6 @@ public static class CodeFormatter
     private static string Repeat(string unit, int count)
     {
         if (count <= 0) return "";
-        var sb = new StringBuilder(unit.Length * count);
-        return sb.Insert(0, unit, count).ToString();
+        return new StringBuilder(unit.Length * count).Insert(0, unit, count).ToString();
     }
 }

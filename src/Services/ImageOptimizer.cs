@@ -54,7 +54,7 @@ public sealed class ImageCandidate : INotifyPropertyChanged
 /// <summary>Finds a project's images and compresses them, keeping a backup of each original.</summary>
 public static class ImageOptimizer
 {
-    public static string BackupRoot => System.IO.Path.Combine(
+    public static string BackupRoot => Path.Combine(
         Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "WebForge", "Bildbackup");
 
     private static readonly string[] Extensions = [".jpg", ".jpeg", ".png"];
@@ -63,8 +63,8 @@ public static class ImageOptimizer
     public static List<ImageCandidate> Scan(string root)
     {
         return TextFiles.EnumerateProjectFiles(root)
-            .Where(f => Extensions.Contains(System.IO.Path.GetExtension(f).ToLowerInvariant()))
-            .Select(f => new ImageCandidate(f, System.IO.Path.GetRelativePath(root, f).Replace('\\', '/'), new FileInfo(f).Length))
+            .Where(f => Extensions.Contains(Path.GetExtension(f).ToLowerInvariant()))
+            .Select(f => new ImageCandidate(f, Path.GetRelativePath(root, f).Replace('\\', '/'), new FileInfo(f).Length))
             .OrderBy(c => c.RelativePath, StringComparer.OrdinalIgnoreCase)
             .ToList();
     }
@@ -86,19 +86,19 @@ public static class ImageOptimizer
             image = new TransformedBitmap(image, new ScaleTransform(scale, scale));
         }
 
-        bool png = System.IO.Path.GetExtension(path).Equals(".png", StringComparison.OrdinalIgnoreCase);
+        bool png = Path.GetExtension(path).Equals(".png", StringComparison.OrdinalIgnoreCase);
         BitmapEncoder encoder = png ? new PngBitmapEncoder() : new JpegBitmapEncoder { QualityLevel = Math.Clamp(quality, 1, 100) };
         encoder.Frames.Add(BitmapFrame.Create(image));
         using var output = new MemoryStream();
         encoder.Save(output);
         if (output.Length >= original.Length) return -1;
 
-        var backupDir = System.IO.Path.Combine(BackupRoot, DateTime.Now.ToString("yyyy-MM-dd"));
+        var backupDir = Path.Combine(BackupRoot, DateTime.Now.ToString("yyyy-MM-dd"));
         Directory.CreateDirectory(backupDir);
         // Two images with the same name in one second get numbered backups instead of one overwriting the other.
-        var backup = System.IO.Path.Combine(backupDir, DateTime.Now.ToString("HHmmss-") + System.IO.Path.GetFileName(path));
+        var backup = Path.Combine(backupDir, DateTime.Now.ToString("HHmmss-") + Path.GetFileName(path));
         for (int n = 2; File.Exists(backup); n++)
-            backup = System.IO.Path.Combine(backupDir, $"{DateTime.Now:HHmmss}-{n}-{System.IO.Path.GetFileName(path)}");
+            backup = Path.Combine(backupDir, $"{DateTime.Now:HHmmss}-{n}-{Path.GetFileName(path)}");
         File.WriteAllBytes(backup, original);
         File.WriteAllBytes(path, output.ToArray());
         return output.Length;

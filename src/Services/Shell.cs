@@ -10,7 +10,7 @@ public static class Shell
     {
         // Shell execute lets links and documents open in their default handler.
         try { Process.Start(new ProcessStartInfo(target) { UseShellExecute = true }); }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
             MessageBox.Show("Kunde inte öppna:\n" + target + "\n\n" + ex.Message, "WebForge", MessageBoxButton.OK, MessageBoxImage.Warning);
         }

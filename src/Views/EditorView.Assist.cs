@@ -31,7 +31,7 @@ public partial class EditorView : UserControl
     private readonly DispatcherTimer _foldingTimer;
     private EditorDocument? _active;
     private FoldingManager? _foldingManager;
-    private ICSharpCode.AvalonEdit.CodeCompletion.CompletionWindow? _completion;
+    private CompletionWindow? _completion;
     private PreviewWindow? _previewWindow;
     private bool _shuttingDown;
     private bool _switching;

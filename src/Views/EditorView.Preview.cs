@@ -353,8 +353,7 @@ public partial class EditorView : UserControl
         w.SetFile(_active?.Title, IsLive(_active));
         w.Show();
 
-        var settings = SettingsService.Current;
-        settings.PreviewDetached = true;
+        SettingsService.Current.PreviewDetached = true;
         SettingsService.Save(false);
         ApplyPanelVisibility();                       // den inbäddade förhandsgranskningen försvinner
         EmbeddedPane.ShowMessage("\uE8A7", "Visas i eget fönster",

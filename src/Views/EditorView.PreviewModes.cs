@@ -120,7 +120,7 @@ namespace WebForge.Views
             ApplyPanelVisibility();
             // Focus is posted at Input priority so it runs after the panel visibility change has
             // been laid out.
-            Dispatcher.InvokeAsync(() => Editor.TextArea.Focus(), System.Windows.Threading.DispatcherPriority.Input);
+            Dispatcher.InvokeAsync(() => Editor.TextArea.Focus(), DispatcherPriority.Input);
         }
 
         public void OpenInsertPanel()
@@ -162,8 +162,7 @@ namespace WebForge.Views
                         : enc.WebName.ToUpperInvariant());
                     // Only the first line decides this. A document with a single line and no line
                     // break has a DelimiterLength of 0 and is shown as CRLF.
-                    var delim = Editor.Document.GetLineByNumber(1).DelimiterLength == 1 ? "LF" : "CRLF";
-                    parts.Add(delim);
+                    parts.Add(Editor.Document.GetLineByNumber(1).DelimiterLength == 1 ? "LF" : "CRLF");
                 }
                 return string.Join("    ·    ", parts);
             }
@@ -225,9 +224,8 @@ namespace WebForge.Views
 
             // The snippet is offered only when the active HTML or PHP file contains a </head> to
             // insert before.
-            var hasOpenHtml = _active?.Language is LanguageKind.Html or LanguageKind.Php
+            var offer = _active?.Language is LanguageKind.Html or LanguageKind.Php
                               && _active.Document.Text.Contains("</head>", StringComparison.OrdinalIgnoreCase);
-            var offer = hasOpenHtml;
 
             var msg = $"Skapade {created.Count} filer i projektmappen:\n" +
                       string.Join("\n", created.Select(f => "  • " + Path.GetFileName(f))) +
@@ -602,7 +600,7 @@ namespace WebForge.Views
                 var loc = Editor.Document.GetLocation(pos);
                 Editor.ScrollTo(loc.Line, loc.Column);
                 Editor.TextArea.Focus();
-            }, System.Windows.Threading.DispatcherPriority.Loaded);
+            }, DispatcherPriority.Loaded);
         }
 
         private async Task OpenRemoteAtAsync(string remotePath, int offset)

@@ -239,10 +239,9 @@ public partial class EditorView : UserControl
         // The text is captured before any await, so a later comparison can tell whether the user
         // kept typing while the upload ran.
         var text = doc.Document.Text;          // det vi just sparat lokalt – det som ska upp
-        var task = UploadDocumentAsync(doc, text);
-        // The task is stored by document id so WaitForUploadAsync can await it before the next
+                // The task is stored by document id so WaitForUploadAsync can await it before the next
         // save. A second upload of the same document replaces the entry.
-        _uploads[doc.Id] = task;
+        _uploads[doc.Id] = UploadDocumentAsync(doc, text);
     }
 
     /// <summary>Laddar upp en öppnad fil till sin webbplats och markerar den som sparad om texten inte ändrats under tiden.

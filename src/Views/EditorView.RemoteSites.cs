@@ -168,7 +168,7 @@ public partial class EditorView
             return;
         // Saving a part file updates every page automatically. Remote documents and saves outside
         // the open folder are ignored.
-        if (PartsService.IsPart(OpenFolderPath!, doc.FilePath))
+        if (PartsService.IsPart(OpenFolderPath, doc.FilePath))
             UpdatePartsEverywhere(quiet: true);
     }
 
@@ -288,9 +288,7 @@ public partial class EditorView
         var menu = new ContextMenu { PlacementTarget = SplitDocButton, Placement = PlacementMode.Bottom };
         foreach (var doc in Documents)
         {
-            // Each menu item's lambda gets its own copy of the loop variable.
-            var d = doc;
-            menu.Items.Add(MakeMenuItem(d.Title + (d.IsDirty ? " ●" : ""), () => ShowInSplit(d)));
+            menu.Items.Add(MakeMenuItem(doc.Title + (doc.IsDirty ? " ●" : ""), () => ShowInSplit(doc)));
         }
         menu.IsOpen = true;
     }

@@ -27,7 +27,7 @@ namespace WebForge.Views;
 /// <summary>
 /// The code-editor tab.
 /// </summary>
-public partial class EditorView : System.Windows.Controls.UserControl
+public partial class EditorView : UserControl
 {
     #region HTML helpers
 
@@ -151,7 +151,7 @@ public partial class EditorView : System.Windows.Controls.UserControl
     #endregion
     #region Hover preview
 
-    private void Editor_MouseHover(object sender, System.Windows.Input.MouseEventArgs e)
+    private void Editor_MouseHover(object sender, MouseEventArgs e)
     {
         if (_active is null)
         {
@@ -186,8 +186,7 @@ public partial class EditorView : System.Windows.Controls.UserControl
             {
                 return;
             }
-            var file = ResolveLocalReference(reference);
-            ShowImageTip(reference, file);
+            ShowImageTip(reference, ResolveLocalReference(reference));
             return;
         }
     }
@@ -215,7 +214,7 @@ public partial class EditorView : System.Windows.Controls.UserControl
             if (clean.StartsWith('/'))
             {
                 // Root relative, e.g. /bilder/logo.png: relative to the project
-                var roots = new[] { document.IsRemote ? null : ProjectRootFor(document) };
+                var root = document.IsRemote ? null : ProjectRootFor(document);
                 if (document.IsRemote)
                 {
                     var site = FindSite(document.Remote!.SiteId);
@@ -229,7 +228,7 @@ public partial class EditorView : System.Windows.Controls.UserControl
                         return File.Exists(cached) ? cached : null;
                     }
                 }
-                return roots[0] is null ? null : Path.GetFullPath(Path.Combine(roots[0]!, clean.TrimStart('/')));
+                return root is null ? null : Path.GetFullPath(Path.Combine(root, clean.TrimStart('/')));
             }
             // Any other path is taken relative to the folder of the document itself.
             return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(document.FilePath)!, clean));
@@ -262,11 +261,11 @@ public partial class EditorView : System.Windows.Controls.UserControl
                 bitmap.DecodePixelWidth = 260;
                 bitmap.EndInit();
                 bitmap.Freeze();
-                stack.Children.Add(new System.Windows.Controls.Image
+                stack.Children.Add(new Image
                 {
                     Source = bitmap,
                     MaxHeight = 220,
-                    Stretch = System.Windows.Media.Stretch.Uniform,
+                    Stretch = Stretch.Uniform,
                     Margin = new Thickness(0, 0, 0, 6)
                 });
                 var info = new FileInfo(file);
@@ -294,11 +293,11 @@ public partial class EditorView : System.Windows.Controls.UserControl
             });
         }
         stack.Children.Add(new TextBlock { Text = reference, FontSize = 11, Opacity = 0.7, TextTrimming = TextTrimming.CharacterEllipsis });
-        _imageTip = new System.Windows.Controls.ToolTip
+        _imageTip = new ToolTip
         {
             Content = stack,
             PlacementTarget = Editor,
-            Placement = System.Windows.Controls.Primitives.PlacementMode.Mouse,
+            Placement = PlacementMode.Mouse,
             IsOpen = true
         };
     }
@@ -379,12 +378,9 @@ public partial class EditorView : System.Windows.Controls.UserControl
             // Unsaved documents get a key from their id so they cannot collide with a real path.
             var key = document.FilePath ?? "untitled:" + document.Id;
             seen.Add(key);
-            // Copying into a local gives each lambda its own document rather than a shared loop
-            // variable.
-            var target = document;
             items.Add(new PickerItem(document.Title,
                 document.Remote is not null ? document.Remote.SiteName + ": " + document.Remote.RemotePath : "Öppen flik",
-                "\uE8A5", () => Activate(target, false)));
+                "\uE8A5", () => Activate(document, false)));
         }
         if (OpenFolderPath is not null)
         {
@@ -394,8 +390,7 @@ public partial class EditorView : System.Windows.Controls.UserControl
             {
                 if (seen.Add(file))
                 {
-                    var path = file;
-                    items.Add(new PickerItem(Path.GetFileName(file), Path.GetRelativePath(OpenFolderPath, file), "\uE8B7", () => OpenFile(path, true, null)));
+                    items.Add(new PickerItem(Path.GetFileName(file), Path.GetRelativePath(OpenFolderPath, file), "\uE8B7", () => OpenFile(file, true, null)));
                 }
             }
         }
@@ -404,8 +399,7 @@ public partial class EditorView : System.Windows.Controls.UserControl
         {
             if (seen.Add(file))
             {
-                var path = file;
-                items.Add(new PickerItem(Path.GetFileName(file), file, "\uE81C", () => OpenFile(path, true, null)));
+                items.Add(new PickerItem(Path.GetFileName(file), file, "\uE81C", () => OpenFile(file, true, null)));
             }
         }
         return items;
@@ -434,7 +428,7 @@ public partial class EditorView : System.Windows.Controls.UserControl
             InsertGroups.Children.Add(new TextBlock
             {
                 Text = "Det finns inga byggblock för den här filtypen.",
-                Foreground = (System.Windows.Media.Brush)FindResource("DimBrush"),
+                Foreground = (Brush)FindResource("DimBrush"),
                 Margin = new Thickness(0, 8, 0, 4)
             });
             return;
@@ -453,16 +447,15 @@ public partial class EditorView : System.Windows.Controls.UserControl
             foreach (var item in group)
             {
                 var stackTile = new StackPanel();
-                stackTile.Children.Add(new TextBlock { Text = item.Glyph, Style = (Style)FindResource("Glyph"), FontSize = 18, HorizontalAlignment = HorizontalAlignment.Center, Foreground = (System.Windows.Media.Brush)FindResource("AccentBrush") });
+                stackTile.Children.Add(new TextBlock { Text = item.Glyph, Style = (Style)FindResource("Glyph"), FontSize = 18, HorizontalAlignment = HorizontalAlignment.Center, Foreground = (Brush)FindResource("AccentBrush") });
                 stackTile.Children.Add(new TextBlock { Text = item.Label, FontSize = 12, Margin = new Thickness(0, 6, 0, 0), TextAlignment = TextAlignment.Center, TextWrapping = TextWrapping.Wrap });
-                var tile = new System.Windows.Controls.Button { Content = stackTile, ToolTip = item.Tip, Style = (Style)FindResource("TileButton") };
-                var run = item.Run;
+                var tile = new Button { Content = stackTile, ToolTip = item.Tip, Style = (Style)FindResource("TileButton") };
                 // The popup is closed first and the action queued on the dispatcher, so dialogs
                 // the action opens are not shown while the popup is still up.
                 tile.Click += (_, _) =>
                 {
                     InsertPopup.IsOpen = false;
-                    Dispatcher.InvokeAsync(run);
+                    Dispatcher.InvokeAsync(item.Run);
                 };
                 tiles.Children.Add(tile);
             }

@@ -50,8 +50,7 @@ public partial class GitWindow : Window
                 {
                     // The new repository gets the branch name main; the refresh that follows
                     // switches to the repository view once the folder is one.
-                    var init = await _git.RunAsync("init", "-b", "main");
-                    Log(init);
+                    Log(await _git.RunAsync("init", "-b", "main"));
                     await RefreshAsync();
                 });
             return;

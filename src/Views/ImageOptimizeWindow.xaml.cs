@@ -21,8 +21,7 @@ public partial class ImageOptimizeWindow : Window
             StatusText.Text = "Letar efter bilder…";
             // The scan runs off the UI thread; _images stays empty until it finishes, so pressing
             // Optimize earlier does nothing.
-            var images = await Task.Run(() => ImageOptimizer.Scan(root));
-            _images = images;
+            _images = await Task.Run(() => ImageOptimizer.Scan(root));
             // When a single file is given, only that image is checked. The path comparison ignores
             // case, as Windows paths do.
             if (onlyFile != null)

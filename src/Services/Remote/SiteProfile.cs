@@ -53,8 +53,7 @@ public sealed class SiteProfile
     {
         get
         {
-            var r = (RemoteRoot ?? "").Trim().Replace('\\', '/').Trim('/');
-            return "/" + r;
+            return "/" + (RemoteRoot ?? "").Trim().Replace('\\', '/').Trim('/');
         }
     }
 
