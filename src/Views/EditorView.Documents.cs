@@ -604,7 +604,7 @@ public partial class EditorView : UserControl
 
     #endregion
 
-    #region Stad och stil
+    #region Uppsättning och stil
 
     /// <summary>Kopplar in sökning, färger, redigeringsval och händelser i editorn.</summary>
     private void SetupEditor()
@@ -720,7 +720,7 @@ public partial class EditorView : UserControl
     }
     #endregion
 
-    #region Editor: hopfällning, klammerparformning och kodförslag
+    #region Editor: hopfällning, automatisk stängning och kodförslag
 
     private void Editor_TextChanged(object? sender, EventArgs e)
     {

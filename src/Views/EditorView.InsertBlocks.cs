@@ -112,7 +112,7 @@ public partial class EditorView
         {
             sb.Append("    <thead>\n        <tr>\n");
             for (int col = 1; col <= cols; col++)
-                sb.Append("            <th>").Append(col == 1 ? "§" : "").Append("Rubrik ").Append(col).Append("</th>\n");
+                sb.Append("            <th>").Append(col == 1 ? CaretMarker : "").Append("Rubrik ").Append(col).Append("</th>\n");
             sb.Append("        </tr>\n    </thead>\n");
         }
         sb.Append("    <tbody>\n");
@@ -120,7 +120,7 @@ public partial class EditorView
         {
             sb.Append("        <tr>\n");
             for (int col = 1; col <= cols; col++)
-                sb.Append("            <td>").Append(row == 1 && col == 1 ? "§" : "").Append("</td>\n");
+                sb.Append("            <td>").Append(row == 1 && col == 1 ? CaretMarker : "").Append("</td>\n");
             sb.Append("        </tr>\n");
         }
         sb.Append("    </tbody>\n</table>");
@@ -150,7 +150,7 @@ public partial class EditorView
             string? src = MediaSource(file, "bilder");
             if (src == null) return;
             string alt = WebUtility.HtmlEncode(Path.GetFileNameWithoutExtension(file).Replace('-', ' ').Replace('_', ' '));
-            tags.Add($"<img src=\"{src}\" alt=\"{alt}{(tags.Count == 0 ? "§" : "")}\" loading=\"lazy\">");
+            tags.Add($"<img src=\"{src}\" alt=\"{alt}{(tags.Count == 0 ? CaretMarker : "")}\" loading=\"lazy\">");
         }
         if (tags.Count == 0) return;
         if (!gallery && tags.Count == 1)
@@ -261,7 +261,7 @@ public partial class EditorView
             {
                 // The same loading as when parts are updated on the pages.
                 if (PartsService.LoadPart(root, name, new()) is { } text)
-                    InsertSnippet(PartsService.BuildBlock(name, text) + "§", true);
+                    InsertSnippet(PartsService.BuildBlock(name, text) + CaretMarker, true);
                 else
                     StatusMessage?.Invoke("Kunde inte läsa delen " + name);
             }));

@@ -424,7 +424,7 @@ public partial class EditorView : UserControl
         return (root, "https://preview.webforge/" + EscapePath(dirRel));
     }
 
-    // ---------- presentation ----------
+    // ---------- filträd ----------
 
     private void RefreshTree(string? alsoExpand = null)
     {

@@ -30,7 +30,7 @@ public partial class EditorView
 {
     // ---------------------- Återanvändbara delar (HTML) ----------------------
 
-    /// <summary>Gör om den markerade koden till en del i mappen "delar" och ersätter markeringen med infogarknutan.</summary>
+    /// <summary>Gör om den markerade koden till en del i mappen "delar" och ersätter markeringen med ett wf:del-block.</summary>
     public void CreatePartFromSelection()
     {
         if (_active?.Language is not (LanguageKind.Html or LanguageKind.Php))
@@ -75,9 +75,9 @@ public partial class EditorView
         // without a BOM.
         File.WriteAllText(file, NormalizeNewlines(PartsService.Dedent(selection)) + "\r\n", new UTF8Encoding(false));
 
-        // The selection is replaced by the marker block. The trailing "§" is passed to
+        // The selection is replaced by the marker block. The trailing caret marker is passed to
         // InsertSnippet along with the true flag.
-        InsertSnippet(PartsService.BuildBlock(name, selection) + "§", true);
+        InsertSnippet(PartsService.BuildBlock(name, selection) + CaretMarker, true);
         RefreshTree(PartsService.PartsFolder(root));
         StatusMessage?.Invoke($"Skapade delen {name}. Infoga den på andra sidor via Infoga → Återanvändbara delar.");
     }

@@ -92,7 +92,7 @@ public partial class EditorView : UserControl
         // Selecting the abbreviation first makes InsertSnippet replace it rather than insert after
         // it.
         Editor.Select(Editor.CaretOffset - abbreviation.Length, abbreviation.Length);
-        InsertSnippet(expansion.Replace("§", "§"), true);
+        InsertSnippet(expansion.Replace(Emmet.CaretMarker, CaretMarker), true);
         return true;
     }
 

@@ -129,7 +129,7 @@ public partial class SearchWindow : Window
             StatusText.Text = total == 0
                 ? "Inga träffar i " + root
                 : $"{total} träff{(total == 1 ? "" : "ar")} i {list.Count} fil{(list.Count == 1 ? "" : "er")}" +
-                  (truncated ? $" (visar de första {5000})" : "");
+                  (truncated ? $" (visar de första {ProjectSearch.MaxHits})" : "");
             HintText.Text = total == 0 ? "Inga träffar." : "";
             ReplaceButton.IsEnabled = total > 0;
         }

@@ -12,12 +12,12 @@ using WebForge.Services;
 
 namespace WebForge.Views;
 
+/// <summary>
+/// Window that runs SiteChecker over one site folder, lists the findings, filters them by
+/// category and opens each one in the editor.
+/// </summary>
 public partial class SiteCheckWindow : Window
 {
-    /// <summary>
-    /// Window that runs SiteChecker over one site folder, lists the findings, filters them by
-    /// category and opens each one in the editor.
-    /// </summary>
     private readonly EditorView _editor;
     private readonly string _root;
     private List<SiteIssue> _issues = [];

@@ -97,7 +97,7 @@ public partial class UpdateWindow : Window
             InfoText.Text = "Försök igen senare, eller ladda ner från ralrodex.se/program/webforge.";
             return;
         }
-        // Installationen ska ersätta exe-filern – ge den fri ingång direkt.
+        // Installationen ska ersätta exe-filen – ge den fri ingång direkt.
         InfoText.Text = "Installerar – WebForge startar om strax…";
         var main = Owner;
         Close();
